@@ -325,10 +325,10 @@ public sealed class Downloads
                     progress(have);
 
                     // FileShare.None keeps other processes from opening the .part while it grows.
-                    await using var output = new FileStream(part,
+                    using var output = new FileStream(part,
                         resuming ? FileMode.Append : FileMode.Create,
                         FileAccess.Write, FileShare.None);
-                    await using var input = await response.Content.ReadAsStreamAsync(cancel);
+                    using var input = await response.Content.ReadAsStreamAsync(cancel);
                     // Copy returns the total byte count, including what was already in the .part.
                     have = await Copy(input, output, have, file.Size, progress, cancel);
 
@@ -492,7 +492,7 @@ public sealed class Downloads
     /// </summary>
     internal static bool Transient(HttpStatusCode status) =>
         status is HttpStatusCode.Forbidden or HttpStatusCode.RequestTimeout
-               or HttpStatusCode.Gone or HttpStatusCode.TooManyRequests
+               or HttpStatusCode.Gone or (HttpStatusCode)429
         || (int)status >= 500;
 
     internal static TimeSpan Pause(int retry, TimeSpan? retryAfter)

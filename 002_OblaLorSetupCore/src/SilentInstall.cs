@@ -30,7 +30,7 @@ namespace OblaLor.Setup.Core
                         ? channel : ""),
                 updaterDirectory, localAppData, arch, snapshot.Off.ToArray(),
                 snapshot.Installed, snapshot.Bundle, snapshot.UpdaterChannel, snapshot.AppChannels,
-                repair: repair, insideInstaller: insideInstaller);
+                Repair: repair, InsideInstaller: insideInstaller);
         }
 
         /// <summary>Runs a setup with no window</summary>
@@ -77,13 +77,13 @@ namespace OblaLor.Setup.Core
             // app twice.
             var plan = Catalog.Apps.ToDictionary(app => app.App, app => InstallPlan.Decide(request, app));
 
-            // When every app is Keep, no preflight runs and no start message is logged, but run is
+            // When every action is None, no preflight runs and no start message is logged, but run is
             // still called below.
-            if (plan.Values.Any(action => action != AppAction.Keep))
+            if (plan.Values.Any(action => action != AppAction.None))
             {
                 // Only apps that will be downloaded or rewritten are passed to preflight as the
                 // wanted set.
-                var wanted = plan.Where(pair => pair.Value is AppAction.Download or AppAction.Rewrite)
+                var wanted = plan.Where(pair => pair.Value is AppAction.Install or AppAction.Update)
                     .Select(pair => pair.Key).ToArray();
                 /// OtherSetup is skipped because ClaimSetupLock above already holds the lock
                 foreach (var check in Preflight.Order.Where(check => check != Check.OtherSetup))

@@ -16,7 +16,7 @@ namespace OblaLor.Setup.Core;
 public sealed record Snapshot(
     string UpdaterChannel,
     IReadOnlyDictionary<string, string> AppChannels,
-    IReadOnlySet<string> Off,
+    IReadOnlyCollection<string> Off,
     IReadOnlyDictionary<string, string> Installed,
     IReadOnlyDictionary<string, string> Bundle,
     BundleManifest? Manifest = null);

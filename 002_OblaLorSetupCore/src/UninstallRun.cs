@@ -65,7 +65,7 @@ public sealed class UninstallRun
     {
         // Blank lines are dropped and each line is trimmed, so Windows line endings leave no
         // trailing carriage return.
-        string[] lines = log.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] lines = log.Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).ToArray();
         // The last line naming the updater together with " from " marks its latest start;
         // FindLastIndex gives -1 when there is none, and the whole log is then read.
         int since = Array.FindLastIndex(lines, line => line.Contains(" OblalorUpdater ", StringComparison.Ordinal)
