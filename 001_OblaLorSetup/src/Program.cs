@@ -577,6 +577,7 @@ internal static class AppFonts
         Pins.Add(pin);
         
         Collection.AddMemoryFont(pin.AddrOfPinnedObject(), bytes.Length);
+        Net48.FontsAdded(Collection);
         uint installed = 0;
         // The count of fonts that GDI reports is ignored.
         AddFontMemResourceEx(pin.AddrOfPinnedObject(), (uint)bytes.Length, 0, ref installed);

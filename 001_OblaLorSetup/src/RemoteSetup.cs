@@ -202,7 +202,7 @@ internal sealed class RemoteSetup : IDisposable
     {
         if (Downloads.Sha256(path) != file.Sha256)
         {
-            throw new DownloadException(file.Wanted, DownloadProblem.Corrupt, $"{Path.GetFileName(path)} changed after it was downloaded");
+            throw new DownloadException(file.Wanted, DownloadProblem.Damaged, $"{Path.GetFileName(path)} changed after it was downloaded");
         }
 
         if (_verifier.Problem(path) is { } verdict)

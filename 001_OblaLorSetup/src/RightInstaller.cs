@@ -55,7 +55,7 @@ internal static class RightInstaller
                 throw new IOException("The download has no file name");
             }
 
-            await using var file = File.Create(temp);
+            using var file = File.Create(temp);
             await response.Content.CopyToAsync(file);
         }
 

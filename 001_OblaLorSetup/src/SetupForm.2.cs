@@ -709,7 +709,7 @@ internal sealed partial class SetupForm : Form
         return path;
     }
 
-    private static void FillRounded(Graphics graphics, RectangleF bounds, float radius, Color fill, Color? stroke, float strokeWidth)
+    private static void FillRounded(Graphics graphics, RectangleF bounds, float radius, Color fill, Color? stroke = null, float strokeWidth = 0)
     {
         using (var path = RoundedRect(bounds, radius))
         using (var brush = new SolidBrush(fill))

@@ -305,8 +305,8 @@ internal sealed partial class SetupForm : Form
         // Falls back to "stable" when no updater channel is selected. The Base values carry the
         // loaded snapshot so the plan can compare against it.
         return new InstallRequest(_updater.SelectedItem ?? "stable", apps, Product.UpdaterDirectory, local, Catalog.MachineArch(),
-            chosen, Off: _snapshot?.Installed, Bundle: _snapshot?.Bundle, BaseChannel: _snapshot?.UpdaterChannel,
-            BaseChannels: _snapshot?.AppChannels, InsideMsi: _insideMsi);
+            chosen, Installed: _snapshot?.Installed, Bundle: _snapshot?.Bundle, SavedUpdaterChannel: _snapshot?.UpdaterChannel,
+            SavedAppChannels: _snapshot?.AppChannels, InsideInstaller: _insideMsi);
     }
 
     private void RefreshPlan()
@@ -352,7 +352,7 @@ internal sealed partial class SetupForm : Form
     {
         // Nothing is left to do only when every app stays as it is, no download is needed
         // and the Office add-ins don't need restoring.
-        return Catalog.Apps.All(app => InstallPlan.Decide(request, app) == AppAction.Leave)
+        return Catalog.Apps.All(app => InstallPlan.Decide(request, app) == AppAction.None)
                && (_remote == null || !_remote.HasWork(request))
                && !InstallPlan.AddInsNeedRestore(request, Host());
     }
@@ -377,7 +377,7 @@ internal sealed partial class SetupForm : Form
         if (_page == Page.Checking)
             RunChecks();
         else if (_mode is SetupMode.Modify or SetupMode.Uninstall && !_preflight.ClaimSetupLock())
-            ShowBlocker(new CheckResult(Blocker.SetupRunning, 0, 0));
+            ShowBlocker(new CheckResult(Blocker.Busy, 0, 0));
     }
 
     // Only the four bands along the edges are repainted on each tick, not the whole window.
@@ -492,7 +492,7 @@ internal sealed partial class SetupForm : Form
             _running = false;
             Log(ex.Message);
             await FinishRemote(undone: true);
-            if (removeEverything) ShowResult("Couldn't finish", "The details are below.", isError: true);
+            if (removeEverything) ShowResult("Couldn't finish", "The details are below.", failed: true);
             else ShowInstallFailure();
         }
     }
@@ -612,7 +612,7 @@ internal sealed partial class SetupForm : Form
             if (_cancelRequested) throw new OperationCanceledException();
 
             var run = _uninstall;
-            await Task.Run(() => run.Run(Host(), allowProductRemoval: true));
+            await Task.Run(() => run.Run(Host(), removeProduct: true));
             _running = false;
             // An unfinished run without an exception falls through to the failure page below.
             if (run.Finished) { ShowUninstalled(); return; }
@@ -647,7 +647,7 @@ internal sealed partial class SetupForm : Form
             var reason = stuck.SelectMany(step => step.Problems).FirstOrDefault();
             if (reason != null) message = $"{names} couldn't be removed: {reason}. Try again to carry on from there.";
         }
-        ShowResult("OblaLor couldn’t be uninstalled", message, isError: true);
+        ShowResult("OblaLor couldn’t be uninstalled", message, failed: true);
         _close.Visible = false;
         _cancel.Text = "Close";
         // The retry button's wording depends on whether programs still have to be quitted.

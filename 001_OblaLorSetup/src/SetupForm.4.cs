@@ -191,7 +191,7 @@ internal sealed partial class SetupForm : Form
     }
 
     // Terminal: completes the ring, brings the log forward on failure, and leaves Close focused.
-    private void ShowResult(string heading, string detail, bool failed)
+    private void ShowResult(string heading, string detail, bool failed = false)
     {
         // Re-posts itself to the UI thread when a worker calls it.
         if (InvokeRequired) { BeginInvoke(() => ShowResult(heading, detail, failed)); return; }
@@ -257,7 +257,7 @@ internal sealed partial class SetupForm : Form
             { _heading, _subtitle, _channelHeading, _channelNote, _cancel, _repair, _details, _install,
               _status, _step, _ring, _log, _close, _tour, _bar, _statusLine, _installedList, _getStarted, _checks }
             .Concat(_cards).Concat(_lines)
-            .Concat(_channelFields.SelectMany(field => new Control[] { field.Label, field.Dropdown }));
+            .Concat(_channelFields.SelectMany(field => new Control[] { field.Label, field.Box }));
 
     private void HideScreens()
     {
@@ -373,7 +373,7 @@ internal sealed partial class SetupForm : Form
         var wanted = failure.Wanted.Display;
         switch (failure.Problem)
         {
-            case DownloadProblem.ChannelUnavailable:
+            case DownloadProblem.NoRelease:
                 // An unavailable channel is the one case that offers the channel picker instead of
                 // Try again.
                 ShowBlocked(char.ToUpperInvariant(wanted[0]) + wanted[1..] + " isn’t available",
@@ -381,13 +381,12 @@ internal sealed partial class SetupForm : Form
                     ". Nothing was changed on your computer.\n\nChoose another channel, then try again.",
                     "Choose another channel", () => { _showChannels = true; ShowPicker(); });
                 break;
-            case DownloadProblem.ServerUnreachable:
-            case DownloadProblem.Network:
+            case DownloadProblem.Offline:
                 ShowInstallFailure("OblaLor couldn’t be downloaded",
                     "Setup couldn’t download " + wanted + " from " + RemoteSetup.Host +
                     ". Nothing was changed on your computer. Check your internet connection, then try again.");
                 break;
-            case DownloadProblem.Verification:
+            case DownloadProblem.Damaged:
                 ShowInstallFailure("OblaLor couldn’t be downloaded",
                     char.ToUpperInvariant(wanted[0]) + wanted[1..] + " didn’t download properly. Nothing was changed on your computer. Try again, or contact support.");
                 break;

@@ -157,6 +157,7 @@ sealed partial class SetupForm : Form
         /// </summary>
         Bitmap? _glyph;
         bool _hover;
+        new int DeviceDpi => Net48.Dpi(this);
 
         /// <summary>
         /// TabStop is false, so the button is not reached by tabbing; accessibility still reports
@@ -216,6 +217,7 @@ sealed partial class SetupForm : Form
     {
         readonly float _lineHeight;
         float _fade = 1;
+        new int DeviceDpi => Net48.Dpi(this);
 
         /// <summary>
         /// Hidden from designer serialization so the fade level is not written into generated
@@ -278,6 +280,7 @@ sealed partial class SetupForm : Form
         readonly Bitmap?[] _icons;
         (Bitmap Shadow, int Margin)? _shadow;
         (int Width, List<string> Lines)? _bodyLines;
+        new int DeviceDpi => Net48.Dpi(this);
 
         public Card(Tile[] tiles, string title, string body)
         {
@@ -401,6 +404,7 @@ sealed partial class SetupForm : Form
         readonly ButtonKind _kind;
         bool _hover;
         float _fade = 1;
+        new int DeviceDpi => Net48.Dpi(this);
 
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public float Fade { get => _fade; set { _fade = value; Invalidate(); } }

@@ -119,7 +119,7 @@ internal sealed partial class SetupForm : Form
     private static string CheckLabel(Check check) => check switch
     {
         Check.ComputerType => "Computer type",
-        Check.Installer => "Installer files",
+        Check.InstallerFiles => "Installer files",
         Check.DiskSpace => "Free disk space",
         Check.OtherSetup => "No other setup running",
         Check.SoftwareCentre => "Software Centre",
@@ -202,7 +202,7 @@ internal sealed partial class SetupForm : Form
         // Only the apps the plan would install or repair go to the checks, so apps being kept add
         // nothing to the disk space needed.
         string[] toInstall = [.. Catalog.Apps.Where(app =>
-            InstallPlan.Decide(request, app) is AppAction.Install or AppAction.Repair)
+            InstallPlan.Decide(request, app) is AppAction.Install or AppAction.Update)
             .Select(app => app.App)];
         var order = CheckOrder;
         for (int i = 0; i < order.Length; i++)
@@ -259,7 +259,7 @@ internal sealed partial class SetupForm : Form
             _checks.SetDone(i, check switch
             {
                 Check.ComputerType => ArchName(machineArch),
-                Check.Installer => "Verified",
+                Check.InstallerFiles => "Verified",
                 Check.DiskSpace => SizeText(result.FreeBytes, false) + " free",
                 Check.OtherSetup => "",
                 Check.SoftwareCentre => "Connected",
@@ -310,7 +310,7 @@ internal sealed partial class SetupForm : Form
                         Log($"{wanted.Display}: {file.Version}, {file.FileName}, {file.Size:N0} bytes");
                     }
                 }
-                catch (DownloadException e) when (e.Problem == DownloadProblem.PackageMissing)
+                catch (DownloadException e) when (e.Problem == DownloadProblem.NoRelease)
                 {
                     Log(e.Message);
                 }
@@ -321,7 +321,7 @@ internal sealed partial class SetupForm : Form
             Log(e.Message);
             // Any other download failure stops the lookups and fails the check, but the files
             // already found are still returned.
-            result = new CheckResult(Blocker.CouldntReachFeed, 0, 0, e.Message);
+            result = new CheckResult(Blocker.Offline, 0, 0, e.Message);
         }
         catch (OperationCanceledException)
         {
@@ -391,20 +391,20 @@ internal sealed partial class SetupForm : Form
 
             switch (result.Blocker)
             {
-                case Blocker.WrongArchitecture:
+                case Blocker.WrongVersion:
                     Log("This installer carries the " + bundle?.Arch + " apps and this computer is " + machineArch);
                     break;
-                case Blocker.MissingOrChanged:
+                case Blocker.Damaged:
                     // The list of damaged files is worked out again just for the log line.
                     Log("Missing or changed: " + string.Join(", ", Preflight.DamagedFiles(bundle!, Product.UpdaterDirectory, _preflight)));
                     break;
-                case Blocker.NotEnoughSpace:
+                case Blocker.DiskSpace:
                     Log($"Needs {result.NeededBytes:N0} bytes and {result.FreeBytes:N0} are free");
                     break;
-                case Blocker.OtherSetupRunning:
+                case Blocker.Busy:
                     Log("Another OblaLor setup is running");
                     break;
-                case Blocker.CouldntReachFeed:
+                case Blocker.Offline:
                     Log(result.Detail ?? "Software Centre couldn't be reached");
                     break;
                 default:
@@ -432,7 +432,7 @@ internal sealed partial class SetupForm : Form
         _blocker = result.Blocker;
         switch (result.Blocker)
         {
-            case Blocker.WrongArchitecture:
+            case Blocker.WrongVersion:
                 ShowBlocked(
                     "Let’s get you a different version",
                     $"This version of OblaLor is built for {ArchName(bundleArch)} PCs. " +
@@ -440,7 +440,7 @@ internal sealed partial class SetupForm : Form
                     "Download for this computer",
                     () => Download(machineArch));
                 break;
-            case Blocker.MissingOrChanged:
+            case Blocker.Damaged:
                 ShowBlocked(
                     "This installer is damaged",
                     "Some of its files are missing or didn’t download properly. Nothing has been changed.\n\n" +
@@ -448,7 +448,7 @@ internal sealed partial class SetupForm : Form
                     "Download again",
                     () => Download(bundleArch));
                 break;
-            case Blocker.NotEnoughSpace:
+            case Blocker.DiskSpace:
                 ShowBlocked(
                     "Not enough space to install OblaLor",
                     $"OblaLor needs about {SizeText(result.NeededBytes, true)} of free space, " +
@@ -457,7 +457,7 @@ internal sealed partial class SetupForm : Form
                     "Try again",
                     CheckAgain);
                 break;
-            case Blocker.OtherSetupRunning:
+            case Blocker.Busy:
                 ShowBlocked(
                     "OblaLor is already being set up",
                     "Another OblaLor install or uninstall is running on this computer. Nothing has been changed.\n\n" +
@@ -465,7 +465,7 @@ internal sealed partial class SetupForm : Form
                     "Try again",
                     CheckAgain);
                 break;
-            case Blocker.CouldntReachFeed:
+            case Blocker.Offline:
                 ShowBlocked(
                     "Can’t reach Software Centre",
                     $"OblaLor downloads from {RemoteSetup.Host}, and setup couldn’t reach it. Nothing has been changed.\n\n" +
@@ -512,7 +512,7 @@ internal sealed partial class SetupForm : Form
             else
             {
                 // Something else took the lock between arriving and asking again.
-                ShowBlocker(new CheckResult(Blocker.OtherSetupRunning, 0, 0, null));
+                ShowBlocker(new CheckResult(Blocker.Busy, 0, 0, null));
             }
         }
         else
@@ -546,7 +546,7 @@ internal sealed partial class SetupForm : Form
             bool hasConfig = File.Exists(Path.Combine(Product.UpdaterDirectory, "sidecar-config.cab"));
             // True only when the plan keeps every app, meaning nothing is to be installed or
             // repaired.
-            bool takingUpdates = Catalog.Apps.All(app => InstallPlan.Decide(CurrentRequest(), app) == AppAction.Keep);
+            bool takingUpdates = Catalog.Apps.All(app => InstallPlan.Decide(CurrentRequest(), app) == AppAction.None);
             // When the current install should not be replaced, the downloaded file is left unused
             // and the user goes to the picker.
             if (!InstallerSwitch.Replace(hasConfig, _snapshot?.Installed.Count ?? 0, takingUpdates))
