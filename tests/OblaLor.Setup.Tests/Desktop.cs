@@ -1,0 +1,115 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Windows.Forms;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace OblaLor.Setup.Tests;
+
+/// One UI thread for the whole run, with the program's fonts loaded once, on Xvfb when there is no display.
+public sealed class Desktop : IDisposable
+{
+    private readonly Process _xvfb;
+    private Control _marshal;
+
+    public Desktop()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+        {
+            var number = 50 + Process.GetCurrentProcess().Id % 200;
+            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{number} -screen 0 1280x1024x24") { UseShellExecute = false, RedirectStandardError = true });
+            for (var wait = 0; wait < 100 && !File.Exists($"/tmp/.X11-unix/X{number}"); wait++) Thread.Sleep(100);
+            Environment.SetEnvironmentVariable("DISPLAY", $":{number}");
+        }
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            Application.EnableVisualStyles();
+            AppFonts.Load(Resource("OblaLor.Setup.Satoshi-Medium.ttf"), Resource("OblaLor.Setup.Satoshi-Bold.ttf"));
+            _marshal = new Control();
+            _ = _marshal.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+    }
+
+    public static byte[] Resource(string name)
+    {
+        using var stream = typeof(SetupForm).Assembly.GetManifestResourceStream(name)!;
+        using var copy = new MemoryStream();
+        stream.CopyTo(copy);
+        return copy.ToArray();
+    }
+
+    public T Do<T>(Func<T> work) => (T)_marshal.Invoke(work);
+    public void Do(Action work) => _marshal.Invoke(work);
+
+    /// Waits, letting the window work, until the condition holds.
+    public void Until(Func<bool> condition, string what, int seconds = 30)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Waited for " + what);
+            Thread.Sleep(50);
+        }
+    }
+
+    public void Dispose()
+    {
+        _marshal.BeginInvoke(Application.ExitThread);
+        _xvfb?.Kill();
+    }
+}
+
+[CollectionDefinition("Desktop")]
+public sealed class DesktopCollection : ICollectionFixture<Desktop>;
+
+/// A window of the program's and the private parts a test reads and presses.
+internal sealed class Window(Desktop desktop, SetupForm form)
+{
+    public SetupForm Form => form;
+
+    public static Window Open(Desktop desktop, Func<SetupForm> create) =>
+        new(desktop, desktop.Do(() => { var form = create(); form.Show(); return form; }));
+
+    /// A private field of the window, read on its thread.
+    public T Field<T>(string name) => desktop.Do(() => Get<T>(name));
+
+    private T Get<T>(string name) => (T)typeof(SetupForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+
+    public string Page => desktop.Do(() => Get<object>("_page").ToString());
+
+    public string Text(string control) => desktop.Do(() => Get<Control>(control).Text);
+
+    public bool Visible(string control) => desktop.Do(() => Get<Control>(control).Visible);
+
+    public void WaitFor(string page, int seconds = 30) => desktop.Until(() => Page == page, $"the {page} page", seconds);
+
+    public void Press(string button) => desktop.Do(() => Get<Button>(button).PerformClick());
+
+    public void Close() => desktop.Do(() => { if (!form.IsDisposed) form.Close(); });
+}
+
+/// A LocalApplicationData of its own for one test, which the programs it starts share.
+public sealed class Machine : IDisposable
+{
+    public readonly string Root = Path.Combine(Path.GetTempPath(), "oblalor-test-" + Guid.NewGuid().ToString("N"));
+
+    public Machine()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
+    }
+
+    public string Updater => Path.Combine(Root, "OblaLorUpdater");
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}

@@ -1,0 +1,57 @@
+using System.Diagnostics;
+
+namespace OblaLor.Setup.Tests;
+
+[Collection("Desktop")]
+public class ProgramTests(Desktop desktop)
+{
+    /// The repository's root, from the test assembly's folder.
+    internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+
+    /// Runs AlvoNia.exe with README's start command.
+    internal static (int Code, string Output) Start(Machine machine, params string[] args)
+    {
+        var start = new ProcessStartInfo(Path.Combine(Root, "stubs/windows/start"), string.Join(" ", args.Select(arg => $"\"{arg}\"")))
+            { UseShellExecute = false, RedirectStandardOutput = true };
+        start.Environment["XDG_DATA_HOME"] = machine.Root;
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output);
+    }
+
+    [Fact]
+    public void TheWindowChecksTheComputerThenOffersThePicker()
+    {
+        using var machine = new Machine();
+        var window = Window.Open(desktop, () => new SetupForm(SetupMode.Install));
+        try
+        {
+            Assert.Equal("Checking", window.Page);
+            window.WaitFor("Picker");
+            Assert.Equal("Install", window.Text("_install"));
+        }
+        finally { window.Close(); }
+    }
+
+    [Fact]
+    public void StatusPrintsWhatIsOnTheMachine()
+    {
+        using var machine = new Machine();
+        Directory.CreateDirectory(Path.Combine(machine.Root, "OblaLor", "packages"));
+        File.WriteAllText(Path.Combine(machine.Root, "OblaLor", "packages", "OblaLor-x64-2.1.0-full.nupkg"), "");
+        File.WriteAllText(Path.Combine(machine.Root, "OblaLor", "sc-settings.json"), "{ \"channel\": \"beta\" }");
+
+        var (code, json) = Start(machine, "status");
+        Assert.Equal(0, code);
+        using var status = System.Text.Json.JsonDocument.Parse(json);
+        var desktopApp = status.RootElement.GetProperty("apps").EnumerateArray().Single(app => app.GetProperty("app").GetString() == "oblalor-desktop");
+        Assert.Equal("2.1.0", desktopApp.GetProperty("version").GetString());
+        Assert.Equal("beta", desktopApp.GetProperty("channel").GetString());
+
+        var (textCode, text) = Start(machine, "status", "--text");
+        Assert.Equal(0, textCode);
+        Assert.Contains("OblaLor desktop app: 2.1.0 (beta)", text);
+        Assert.Contains("Word add-in: not installed", text);
+    }
+}
