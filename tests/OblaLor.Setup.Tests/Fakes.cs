@@ -40,3 +40,30 @@ internal sealed class FakeHost : IInstallerHost
     public string AddInCodeBase(string clsid) => CodeBases.Contains(clsid) ? @"file:///C:/OblaLorAddins/x.dll" : null;
     public void ForgetInstalledApp(string app) => Calls.Add($"forget {app}");
 }
+
+/// A machine for the preflight checks: which files are there and their hashes, the free space and the lock.
+internal sealed class FakePreflight : IPreflightHost
+{
+    public readonly Dictionary<string, string> Files = new();
+    public long Free = 1L << 40;
+    public bool Lock = true;
+    public bool FileExists(string path) => Files.ContainsKey(path);
+    public string Sha256(string path) => Files[path];
+    public long FreeBytes(string folder) => Free;
+    public bool ClaimSetupLock() => Lock;
+    public void RemoveThisInstaller() { }
+}
+
+/// Answers requests in turn from a list, writing down each request.
+internal sealed class FakeServer(params Func<HttpRequestMessage, HttpResponseMessage>[] answers) : HttpMessageHandler
+{
+    public readonly List<HttpRequestMessage> Requests = new();
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+    {
+        Requests.Add(request);
+        var answer = answers[Math.Min(Requests.Count, answers.Length) - 1](request);
+        answer.RequestMessage = request;
+        return Task.FromResult(answer);
+    }
+}
