@@ -44,6 +44,13 @@ internal sealed class ShadowWindow : NativeWindow
     }
 
     /// <summary>Rings of faint black that add up to a blur, with the window's own area left clear.</summary>
+    /// <summary>Mono's WinForms can destroy only its controls' windows: there the shadow's goes with its owner's.</summary>
+    public override void DestroyHandle()
+    {
+        if (Type.GetType("Mono.Runtime") is null) base.DestroyHandle();
+        else ReleaseHandle();
+    }
+
     private Bitmap Paint(Size size, int margin, float radius)
     {
         var image = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppPArgb);

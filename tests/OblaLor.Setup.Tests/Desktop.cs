@@ -11,6 +11,7 @@ public sealed class Desktop : IDisposable
 {
     private readonly Process _xvfb;
     private Control _marshal;
+    private Exception _failure;
 
     public Desktop()
     {
@@ -25,6 +26,7 @@ public sealed class Desktop : IDisposable
         var thread = new Thread(() =>
         {
             Application.EnableVisualStyles();
+            Application.ThreadException += (_, e) => _failure = e.Exception;
             AppFonts.Load(Resource("OblaLor.Setup.Satoshi-Medium.ttf"), Resource("OblaLor.Setup.Satoshi-Bold.ttf"));
             _marshal = new Control();
             _ = _marshal.Handle;
@@ -53,6 +55,7 @@ public sealed class Desktop : IDisposable
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
+            if (_failure is { } failure) throw new InvalidOperationException("The window failed", failure);
             if (DateTime.UtcNow > deadline) throw new TimeoutException("Waited for " + what);
             Thread.Sleep(50);
         }
@@ -94,9 +97,12 @@ internal sealed class Window(Desktop desktop, SetupForm form)
     public void Close() => desktop.Do(() => { if (!form.IsDisposed) form.Close(); });
 }
 
-/// A LocalApplicationData of its own for one test, which the programs it starts share.
+/// A LocalApplicationData of its own for one test, which the programs it starts share, and what
+/// those programs leave in the registry and running taken away afterwards.
 public sealed class Machine : IDisposable
 {
+    static readonly string[] Running = ["OblaLor", "OblaLorDocumentSync", "OblaLorDocLauncher", "OblalorUpdater", "WINWORD"];
+
     public readonly string Root = Path.Combine(Path.GetTempPath(), "oblalor-test-" + Guid.NewGuid().ToString("N"));
 
     public Machine()
@@ -107,8 +113,22 @@ public sealed class Machine : IDisposable
 
     public string Updater => Path.Combine(Root, "OblaLorUpdater");
 
+    /// Runs the stand-ins' exe: `layout` and `msi` make what the targeted MSI holds.
+    public void StandIn(params string[] args)
+    {
+        var start = new ProcessStartInfo("mono", $"\"{Path.Combine(ProgramTests.Root, "stubs/out/bin/standin.exe")}\" {string.Join(" ", args)}") { UseShellExecute = false };
+        using var process = Process.Start(start)!;
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+    }
+
     public void Dispose()
     {
+        foreach (var process in Running.SelectMany(Process.GetProcessesByName))
+            using (process) process.Kill();
+        using (var classes = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Classes\CLSID", true))
+            foreach (var clsid in new[] { LegacyAddIns.WordClsid, LegacyAddIns.OutlookClsid }) classes?.DeleteSubKeyTree(clsid, false);
+        Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(MachinePaths.UninstallKeys, false);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }

@@ -1,0 +1,100 @@
+/*
+ * Lays out the updater folder as OblaLor's targeted MSI does, for the versions and architecture
+ * it is given: the updater, the add-ins' cabs, the apps' setups, sidecar-config.cab, AlvoNia.exe
+ * and targeted-msi-manifest.json with each file's real hash and size. Or makes that MSI: the same
+ * folder, zipped, as the msiexec.exe stand-in installs it.
+ *
+ *   standin.exe layout <folder> <x64|arm64> [<app>=<version>...] [--failing <app>] [--setup <AlvoNia.exe>]
+ *   standin.exe msi <file.msi> <x64|arm64> [<app>=<version>...] [--setup <AlvoNia.exe>]
+ *
+ * Apps not given a version get 1.0.0.
+ */
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace OblaLor.StandIns;
+
+internal static class Layout
+{
+    private static readonly string[] AddIns = ["oblalor-word", "oblalor-outlook"];
+    private static readonly (string App, string Root, string Exe)[] Apps =
+    [
+        ("oblalor-desktop", "OblaLor", "OblaLor.exe"),
+        ("oblalor-desktop-doc-sync", "OblaLorDocumentSync", "OblaLorDocumentSync.exe"),
+        ("oblalor-doc-launcher", "OblaLorDocLauncher", "OblaLorDocLauncher.exe"),
+    ];
+
+    public static int Run(string[] args)
+    {
+        if (args is not [var command and ("layout" or "msi"), var target, var arch and ("x64" or "arm64"), ..])
+        {
+            Console.Error.WriteLine("standin.exe layout <folder> <x64|arm64> [<app>=<version>...] [--failing <app>] [--setup <AlvoNia.exe>]");
+            Console.Error.WriteLine("standin.exe msi <file.msi> <x64|arm64> [<app>=<version>...] [--setup <AlvoNia.exe>]");
+            return 2;
+        }
+        var versions = args.Where(arg => arg.Contains('=')).ToDictionary(arg => arg.Split('=')[0], arg => arg.Split('=')[1]);
+        var failing = Option(args, "--failing");
+        var setup = Option(args, "--setup") ?? Path.Combine(Path.GetDirectoryName(Program.Self)!, "../../../001_OblaLorSetup/bin/Debug/net48/AlvoNia.exe");
+        if (command == "layout")
+        {
+            Folder(target, arch, versions, failing, setup);
+            return 0;
+        }
+        var folder = Path.Combine(Path.GetTempPath(), "oblalor-msi-" + Guid.NewGuid().ToString("N"));
+        Folder(folder, arch, versions, failing, setup);
+        File.Delete(target);
+        ZipFile.CreateFromDirectory(folder, target);
+        Directory.Delete(folder, true);
+        return 0;
+    }
+
+    private static string? Option(string[] args, string name)
+    {
+        var at = Array.IndexOf(args, name);
+        return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
+    }
+
+    public static string Version(string cab) =>
+        cab.Split('\n').FirstOrDefault(line => line.StartsWith("version="))?.Substring(8).Trim() ?? throw new InvalidDataException("The cab names no version");
+
+    private static void Folder(string folder, string arch, Dictionary<string, string> versions, string? failing, string setup)
+    {
+        string VersionOf(string app) => versions.TryGetValue(app, out var version) ? version : "1.0.0";
+        var entries = new List<object>();
+        void Add(string app, string role, string path, string? appArch)
+        {
+            var bytes = File.ReadAllBytes(path);
+            entries.Add(appArch is null
+                ? new { app, version = VersionOf(app), role, sha256 = Convert.ToBase64String(SHA256.Create().ComputeHash(bytes)), installBytes = bytes.LongLength }
+                : new { app, version = VersionOf(app), arch = appArch, role, sha256 = Convert.ToBase64String(SHA256.Create().ComputeHash(bytes)), installBytes = bytes.LongLength });
+        }
+
+        Directory.CreateDirectory(Path.Combine(folder, "cache"));
+        Directory.CreateDirectory(Path.Combine(folder, "setups"));
+        var updater = Path.Combine(folder, "OblalorUpdater.exe");
+        File.Copy(Program.Self, updater, true);
+        Add("oblalor-updater", "exe", updater, null);
+        foreach (var app in AddIns)
+        {
+            var cab = Path.Combine(folder, "cache", app + ".cab");
+            File.WriteAllText(cab, $"OblaLor add-in stand-in\napp={app}\nversion={VersionOf(app)}\n");
+            Add(app, "cab", cab, null);
+        }
+        var self = File.ReadAllBytes(Program.Self);
+        var exe = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Program.Self)!, "app"));
+        foreach (var (app, root, name) in Apps)
+        {
+            var path = Path.Combine(folder, "setups", $"{app}-win-{arch}-Setup.exe");
+            var payload = JsonSerializer.Serialize(new AppPayload(app, root, name, VersionOf(app), arch, app == failing));
+            File.WriteAllBytes(path, [.. self, .. Velopack.Marker, .. Encoding.UTF8.GetBytes(payload + "\n"), .. exe]);
+            Program.Executable(path);
+            Add(app, "exe", path, arch);
+        }
+        File.WriteAllText(Path.Combine(folder, "sidecar-config.cab"), "OblaLor updater config stand-in\n");
+        File.Copy(setup, Path.Combine(folder, "AlvoNia.exe"), true);
+        File.WriteAllText(Path.Combine(folder, "targeted-msi-manifest.json"),
+            JsonSerializer.Serialize(new { arch, slim = false, apps = entries }, new JsonSerializerOptions { WriteIndented = true }));
+    }
+}
