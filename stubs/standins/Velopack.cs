@@ -38,6 +38,7 @@ internal static class Velopack
             return 1;
         }
         var exe = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "current")).FullName, app.Exe);
+        File.Delete(exe);   // a running copy keeps its own until it quits
         File.WriteAllBytes(exe, bytes.Skip(header + 1).ToArray());
         Program.Executable(exe);
         File.WriteAllBytes(Path.Combine(root, "Update.exe"), bytes.Take(at).ToArray());

@@ -23,6 +23,10 @@ int main(int argc, char **argv)
         fprintf(file, "%ld %s\n", (long)time(NULL), basename(exe));
         fclose(file);
     }
+    /* A windowed app has no console: let go of whatever output its starter handed on. */
+    freopen("/dev/null", "r", stdin);
+    freopen("/dev/null", "w", stdout);
+    freopen("/dev/null", "w", stderr);
     sleep(600);
     return 0;
 }

@@ -9,7 +9,6 @@ namespace OblaLor.Setup.Tests;
 /// One UI thread for the whole run, with the program's fonts loaded once, on Xvfb when there is no display.
 public sealed class Desktop : IDisposable
 {
-    private readonly Process _xvfb;
     private Control _marshal;
     private Exception _failure;
 
@@ -18,7 +17,7 @@ public sealed class Desktop : IDisposable
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
         {
             var number = 50 + Process.GetCurrentProcess().Id % 200;
-            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", $":{number} -screen 0 1280x1024x24") { UseShellExecute = false, RedirectStandardError = true });
+            Process.Start(new ProcessStartInfo("Xvfb", $":{number} -screen 0 1280x1024x24 -terminate") { UseShellExecute = false, RedirectStandardError = true });
             for (var wait = 0; wait < 100 && !File.Exists($"/tmp/.X11-unix/X{number}"); wait++) Thread.Sleep(100);
             Environment.SetEnvironmentVariable("DISPLAY", $":{number}");
         }
@@ -46,8 +45,9 @@ public sealed class Desktop : IDisposable
         return copy.ToArray();
     }
 
-    public T Do<T>(Func<T> work) => (T)_marshal.Invoke(work);
-    public void Do(Action work) => _marshal.Invoke(work);
+    /// Runs the work on the window's thread (Mono's Invoke doesn't run it in place when already there).
+    public T Do<T>(Func<T> work) => _marshal.InvokeRequired ? (T)_marshal.Invoke(work) : work();
+    public void Do(Action work) => Do(() => { work(); return 0; });
 
     /// Waits, letting the window work, until the condition holds.
     public void Until(Func<bool> condition, string what, int seconds = 30)
@@ -63,8 +63,8 @@ public sealed class Desktop : IDisposable
 
     public void Dispose()
     {
+        // Xvfb ends with its last client, this process.
         _marshal.BeginInvoke(Application.ExitThread);
-        _xvfb?.Kill();
     }
 }
 
@@ -90,7 +90,7 @@ internal sealed class Window(Desktop desktop, SetupForm form)
 
     public bool Visible(string control) => desktop.Do(() => Get<Control>(control).Visible);
 
-    public void WaitFor(string page, int seconds = 30) => desktop.Until(() => Page == page, $"the {page} page", seconds);
+    public void WaitFor(string page, int seconds = 30) => desktop.Until(() => Page == page, $"the {page} page, not {Page}", seconds);
 
     public void Press(string button) => desktop.Do(() => Get<Button>(button).PerformClick());
 

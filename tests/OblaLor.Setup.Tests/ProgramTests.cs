@@ -9,11 +9,14 @@ public class ProgramTests(Desktop desktop)
     internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
 
     /// Runs AlvoNia.exe with README's start command.
-    internal static (int Code, string Output) Start(Machine machine, params string[] args)
+    internal static (int Code, string Output) Start(Machine machine, params string[] args) => StartWith(machine, [], args);
+
+    internal static (int Code, string Output) StartWith(Machine machine, Dictionary<string, string> environment, params string[] args)
     {
         var start = new ProcessStartInfo(Path.Combine(Root, "stubs/windows/start"), string.Join(" ", args.Select(arg => $"\"{arg}\"")))
             { UseShellExecute = false, RedirectStandardOutput = true };
         start.Environment["XDG_DATA_HOME"] = machine.Root;
+        foreach (var pair in environment) start.Environment[pair.Key] = pair.Value;
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
