@@ -2,10 +2,12 @@
  * Lays out the updater folder as OblaLor's targeted MSI does, for the versions and architecture
  * it is given: the updater, the add-ins' cabs, the apps' setups, sidecar-config.cab, AlvoNia.exe
  * and targeted-msi-manifest.json with each file's real hash and size. Or makes that MSI: the same
- * folder, zipped, as the msiexec.exe stand-in installs it.
+ * folder, zipped, as the msiexec.exe stand-in installs it. Or publishes those files and that MSI
+ * (as oblalor-desktop-installer) on a channel of the Software Centre stand-in's folder.
  *
  *   standin.exe layout <folder> <x64|arm64> [<app>=<version>...] [--failing <app>] [--setup <AlvoNia.exe>]
  *   standin.exe msi <file.msi> <x64|arm64> [<app>=<version>...] [--setup <AlvoNia.exe>]
+ *   standin.exe centre <folder> <x64|arm64> [<app>=<version>...] [--channel <channel>] [--setup <AlvoNia.exe>]
  *
  * Apps not given a version get 1.0.0.
  */
@@ -28,10 +30,11 @@ internal static class Layout
 
     public static int Run(string[] args)
     {
-        if (args is not [var command and ("layout" or "msi"), var target, var arch and ("x64" or "arm64"), ..])
+        if (args is not [var command and ("layout" or "msi" or "centre"), var target, var arch and ("x64" or "arm64"), ..])
         {
             Console.Error.WriteLine("standin.exe layout <folder> <x64|arm64> [<app>=<version>...] [--failing <app>] [--setup <AlvoNia.exe>]");
             Console.Error.WriteLine("standin.exe msi <file.msi> <x64|arm64> [<app>=<version>...] [--setup <AlvoNia.exe>]");
+            Console.Error.WriteLine("standin.exe centre <folder> <x64|arm64> [<app>=<version>...] [--channel <channel>] [--setup <AlvoNia.exe>]");
             return 2;
         }
         var versions = args.Where(arg => arg.Contains('=')).ToDictionary(arg => arg.Split('=')[0], arg => arg.Split('=')[1]);
@@ -44,6 +47,17 @@ internal static class Layout
         }
         var folder = Path.Combine(Path.GetTempPath(), "oblalor-msi-" + Guid.NewGuid().ToString("N"));
         Folder(folder, arch, versions, failing, setup);
+        if (command == "centre")
+        {
+            string Release(string app) => Directory.CreateDirectory(Path.Combine(target, app, arch, Option(args, "--channel") ?? "stable",
+                versions.TryGetValue(app, out var version) ? version : "1.0.0")).FullName;
+            File.Copy(Path.Combine(folder, "OblalorUpdater.exe"), Path.Combine(Release("oblalor-updater"), "OblalorUpdater.exe"), true);
+            foreach (var app in AddIns) File.Copy(Path.Combine(folder, "cache", app + ".cab"), Path.Combine(Release(app), app + ".cab"), true);
+            foreach (var setupFile in Directory.GetFiles(Path.Combine(folder, "setups")))
+                File.Copy(setupFile, Path.Combine(Release(Path.GetFileName(setupFile).Replace($"-win-{arch}-Setup.exe", "")), Path.GetFileName(setupFile)), true);
+            var installer = Release("oblalor-desktop-installer");
+            target = Path.Combine(installer, $"oblalor-desktop-installer-{Path.GetFileName(installer)}.msi");
+        }
         File.Delete(target);
         ZipFile.CreateFromDirectory(folder, target);
         Directory.Delete(folder, true);

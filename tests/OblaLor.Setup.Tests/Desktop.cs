@@ -133,3 +133,23 @@ public sealed class Machine : IDisposable
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }
+
+/// The Software Centre stand-in, answering on apps.json's address from a folder of files.
+public sealed class Centre : IDisposable
+{
+    private readonly Process _server;
+
+    public Centre(string folder)
+    {
+        _server = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(ProgramTests.Root, "stubs/out/bin/softwarecentre.exe")}\" \"{folder}\"")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        _server.StandardOutput.ReadLine();
+    }
+
+    public void Dispose()
+    {
+        _server.Kill();
+        _server.WaitForExit();
+        _server.Dispose();
+    }
+}

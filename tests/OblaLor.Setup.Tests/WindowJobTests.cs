@@ -166,7 +166,7 @@ public class WindowJobTests(Desktop desktop)
         finally { window.Close(); }
     }
 
-    static void Xdotool(string args)
+    internal static void Xdotool(string args)
     {
         using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", args) { UseShellExecute = false });
         process.WaitForExit();
