@@ -688,7 +688,7 @@ internal sealed partial class SetupForm : Form
     private void PlaceShadow() =>
         _shadow?.Place(Bounds, Visible && WindowState == FormWindowState.Normal, 8f * _scale);
 
-    private static GraphicsPath RoundedRect(RectangleF bounds, float radius)
+    internal static GraphicsPath RoundedRect(RectangleF bounds, float radius)
     {
         var path = new GraphicsPath();
         // A zero or negative radius gives a plain rectangle; this covers maximized windows and

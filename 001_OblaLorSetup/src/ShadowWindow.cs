@@ -58,27 +58,15 @@ internal sealed class ShadowWindow : NativeWindow
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         // The shadow lies Drop below the window, whose own area stays clear.
         var shadow = new RectangleF(margin, margin, size.Width - 2 * margin, size.Height - 2 * margin);
-        using (var inside = Rounded(new RectangleF(shadow.X, shadow.Y - Drop * _scale, shadow.Width, shadow.Height), radius))
+        using (var inside = SetupForm.RoundedRect(new RectangleF(shadow.X, shadow.Y - Drop * _scale, shadow.Width, shadow.Height), radius))
             graphics.SetClip(inside, CombineMode.Exclude);
         using var ring = new SolidBrush(Color.FromArgb(5, Color.Black));
         for (var step = margin; step > 0; step--)
         {
-            using var path = Rounded(RectangleF.Inflate(shadow, step, step), radius + step);
+            using var path = SetupForm.RoundedRect(RectangleF.Inflate(shadow, step, step), radius + step);
             graphics.FillPath(ring, path);
         }
         return image;
-    }
-
-    private static GraphicsPath Rounded(RectangleF bounds, float radius)
-    {
-        var path = new GraphicsPath();
-        var diameter = Math.Min(Math.Max(radius, 1) * 2, Math.Min(bounds.Width, bounds.Height));
-        path.AddArc(bounds.X, bounds.Y, diameter, diameter, 180, 90);
-        path.AddArc(bounds.Right - diameter, bounds.Y, diameter, diameter, 270, 90);
-        path.AddArc(bounds.Right - diameter, bounds.Bottom - diameter, diameter, diameter, 0, 90);
-        path.AddArc(bounds.X, bounds.Bottom - diameter, diameter, diameter, 90, 90);
-        path.CloseFigure();
-        return path;
     }
 
     private void Show(Point at)

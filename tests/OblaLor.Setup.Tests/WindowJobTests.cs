@@ -66,8 +66,15 @@ public class WindowJobTests(Desktop desktop)
         {
             window.WaitFor("Picker");
             var heading = desktop.Do(() => window.Field<Control>("_heading").PointToScreen(new System.Drawing.Point(20, 20)));
-            Xdotool($"mousemove {heading.X} {heading.Y} keydown ctrl click 1 keyup ctrl");
-            desktop.Until(() => window.Text("_install") == "Apply changes", "the update channels");
+            // Ctrl stays down until the window has read it with the click.
+            Xdotool($"mousemove {heading.X} {heading.Y} keydown ctrl");
+            try
+            {
+                desktop.Until(() => desktop.Do(() => Control.ModifierKeys) == Keys.Control, "Ctrl to be down");
+                Xdotool("click 1");
+                desktop.Until(() => window.Text("_install") == "Apply changes", "the update channels");
+            }
+            finally { Xdotool("keyup ctrl"); }
             Assert.False(desktop.Do(() => window.Field<Control>("_install").Enabled));
 
             window.Press("_details");
