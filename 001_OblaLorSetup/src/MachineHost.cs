@@ -67,13 +67,7 @@ internal sealed class MachineHost(Action<string> log, Action<int, int> progress)
 
     public IReadOnlyList<string> RelatedProducts(string upgradeCode) => Product.Related(upgradeCode);
 
-    public int UninstallMsi(string productCode) =>
-        Msiexec.Retry(() =>
-        {
-            using var msiexec = Process.Start(new ProcessStartInfo("msiexec.exe", $"/x {productCode} /qn /norestart") { UseShellExecute = false })!;
-            msiexec.WaitForExit();
-            return msiexec.ExitCode;
-        }, Thread.Sleep);
+    public int UninstallMsi(string productCode) => Product.RunMsiexec($"/x {productCode} /qn /norestart", log);
 
     public bool HideUninstallEntry(string key)
     {

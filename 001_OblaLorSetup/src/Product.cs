@@ -60,7 +60,7 @@ internal static class Product
     }
 
     public static int InstallSlim(string msi, string logFile, Action<string> log) =>
-        Run($"/i \"{msi}\" /qn /norestart /l*v \"{logFile}\"", log);
+        RunMsiexec($"/i \"{msi}\" /qn /norestart /l*v \"{logFile}\"", log);
 
     /// <summary>Removes every install of the setup product; the first failure's code, or 0.</summary>
     public static int Remove(Action<string> log)
@@ -68,7 +68,7 @@ internal static class Product
         foreach (var product in Related(UninstallRun.UpgradeCode))
         {
             log($"Removing OblaLor for Windows {product}");
-            var code = Run($"/x {product} /qn /norestart", log);
+            var code = RunMsiexec($"/x {product} /qn /norestart", log);
             if (code is not (0 or 1605 or 1641 or 3010)) return code;
         }
         return 0;
@@ -104,7 +104,8 @@ internal static class Product
         }
     }
 
-    private static int Run(string arguments, Action<string> log)
+    /// <summary>Runs msiexec, again while another install is going, and stops it past its time.</summary>
+    public static int RunMsiexec(string arguments, Action<string> log)
     {
         var code = Msiexec.Retry(() =>
         {
