@@ -76,13 +76,17 @@ internal static class Layout
     private static void Folder(string folder, string arch, Dictionary<string, string> versions, string? failing, string setup)
     {
         string VersionOf(string app) => versions.TryGetValue(app, out var version) ? version : "1.0.0";
-        var entries = new List<object>();
+        var entries = new List<Dictionary<string, object>>();
         void Add(string app, string role, string path, string? appArch)
         {
             var bytes = File.ReadAllBytes(path);
-            entries.Add(appArch is null
-                ? new { app, version = VersionOf(app), role, sha256 = Convert.ToBase64String(SHA256.Create().ComputeHash(bytes)), installBytes = bytes.LongLength }
-                : new { app, version = VersionOf(app), arch = appArch, role, sha256 = Convert.ToBase64String(SHA256.Create().ComputeHash(bytes)), installBytes = bytes.LongLength });
+            var entry = new Dictionary<string, object> { ["app"] = app, ["version"] = VersionOf(app) };
+            // An entry without an arch counts for any.
+            if (appArch is not null) entry["arch"] = appArch;
+            entry["role"] = role;
+            entry["sha256"] = Convert.ToBase64String(SHA256.Create().ComputeHash(bytes));
+            entry["installBytes"] = bytes.LongLength;
+            entries.Add(entry);
         }
 
         Directory.CreateDirectory(Path.Combine(folder, "cache"));

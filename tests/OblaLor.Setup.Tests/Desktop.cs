@@ -122,6 +122,14 @@ public sealed class Machine : IDisposable
         Assert.Equal(0, process.ExitCode);
     }
 
+    /// Publishes a layout's files and its MSI in a folder for the Software Centre stand-in.
+    public string Centre(params string[] versions)
+    {
+        var folder = Path.Combine(Root, "centre");
+        StandIn(["centre", folder, "x64", .. versions]);
+        return folder;
+    }
+
     public void Dispose()
     {
         foreach (var process in Running.SelectMany(Process.GetProcessesByName))

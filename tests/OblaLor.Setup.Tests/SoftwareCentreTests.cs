@@ -10,8 +10,7 @@ public class SoftwareCentreTests(Desktop desktop)
     public void TheBootstrapChecksSoftwareCentreAndRefusesWhatOblaLorDidntSign()
     {
         using var machine = new Machine();
-        var folder = Path.Combine(machine.Root, "centre");
-        machine.StandIn("centre", folder, "x64");
+        var folder = machine.Centre();
         using var centre = new Centre(folder);
         using var remote = new RemoteSetup(bootstrap: true);
         var window = Window.Open(desktop, () => new SetupForm(SetupMode.Install, remote: remote));
@@ -38,8 +37,7 @@ public class SoftwareCentreTests(Desktop desktop)
     public void AnAppWithNoReleaseOnItsChannelOffersTheChannels()
     {
         using var machine = new Machine();
-        var folder = Path.Combine(machine.Root, "centre");
-        machine.StandIn("centre", folder, "x64");
+        var folder = machine.Centre();
         Directory.Delete(Path.Combine(folder, "oblalor-doc-launcher"), true);
         using var centre = new Centre(folder);
         using var remote = new RemoteSetup(bootstrap: true);
@@ -62,8 +60,7 @@ public class SoftwareCentreTests(Desktop desktop)
     public void SoftwareCentreNotAnsweringBlocksUntilItDoes()
     {
         using var machine = new Machine();
-        var folder = Path.Combine(machine.Root, "centre");
-        machine.StandIn("centre", folder, "x64");
+        var folder = machine.Centre();
         using var remote = new RemoteSetup(bootstrap: true);
         var window = Window.Open(desktop, () => new SetupForm(SetupMode.Install, remote: remote));
         try
@@ -81,8 +78,7 @@ public class SoftwareCentreTests(Desktop desktop)
     public void ADamagedInstallerIsDownloadedAgainToReplaceIt()
     {
         using var machine = new Machine();
-        var folder = Path.Combine(machine.Root, "centre");
-        machine.StandIn("centre", folder, "x64", "oblalor-desktop-installer=1.2.3");
+        var folder = machine.Centre("oblalor-desktop-installer=1.2.3");
         machine.StandIn("layout", machine.Updater, "x64");
         File.AppendAllText(Path.Combine(machine.Updater, "setups", "oblalor-desktop-win-x64-Setup.exe"), "changed");
         using var centre = new Centre(folder);
@@ -104,8 +100,7 @@ public class SoftwareCentreTests(Desktop desktop)
     public void TheWrongArchitecturesInstallerHandsOverToTheRightOne()
     {
         using var machine = new Machine();
-        var folder = Path.Combine(machine.Root, "centre");
-        machine.StandIn("centre", folder, "x64", "oblalor-desktop-installer=1.2.3");
+        var folder = machine.Centre("oblalor-desktop-installer=1.2.3");
         machine.StandIn("layout", machine.Updater, "arm64");
         var home = Directory.CreateDirectory(Path.Combine(machine.Root, "home")).FullName;
         var log = Path.Combine(machine.Updater, "logs", "setup.log");
