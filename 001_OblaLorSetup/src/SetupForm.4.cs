@@ -382,6 +382,7 @@ internal sealed partial class SetupForm : Form
                     "Choose another channel", () => { _showChannels = true; ShowPicker(); });
                 break;
             case DownloadProblem.Offline:
+            case DownloadProblem.Gone:
                 ShowInstallFailure("OblaLor couldn’t be downloaded",
                     "Setup couldn’t download " + wanted + " from " + RemoteSetup.Host +
                     ". Nothing was changed on your computer. Check your internet connection, then try again.");

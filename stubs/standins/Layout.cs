@@ -3,7 +3,9 @@
  * it is given: the updater, the add-ins' cabs, the apps' setups, sidecar-config.cab, AlvoNia.exe
  * and targeted-msi-manifest.json with each file's real hash and size. Or makes that MSI: the same
  * folder, zipped, as the msiexec.exe stand-in installs it. Or publishes those files and that MSI
- * (as oblalor-desktop-installer) on a channel of the Software Centre stand-in's folder.
+ * (as oblalor-desktop-installer) on a channel of the Software Centre stand-in's folder. A layout
+ * also registers the product with Windows Installer, as the targeted MSI's install leaves it, at
+ * the version given for oblalor-desktop-installer; the MSI's install registers it (Windows.cs).
  *
  *   standin.exe layout <folder> <x64|arm64> [<app>=<version>...] [--failing <app>] [--setup <AlvoNia.exe>]
  *   standin.exe msi <file.msi> <x64|arm64> [<app>=<version>...] [--setup <AlvoNia.exe>]
@@ -42,7 +44,7 @@ internal static class Layout
         var setup = Option(args, "--setup") ?? Path.Combine(Path.GetDirectoryName(Program.Self)!, "../../../001_OblaLorSetup/bin/Debug/net48/AlvoNia.exe");
         if (command == "layout")
         {
-            Folder(target, arch, versions, failing, setup);
+            Windows.Register(VersionOf(versions, "oblalor-desktop-installer"), Folder(target, arch, versions, failing, setup));
             return 0;
         }
         var folder = Path.Combine(Path.GetTempPath(), "oblalor-msi-" + Guid.NewGuid().ToString("N"));
@@ -50,7 +52,7 @@ internal static class Layout
         if (command == "centre")
         {
             string Release(string app) => Directory.CreateDirectory(Path.Combine(target, app, arch, Option(args, "--channel") ?? "stable",
-                versions.TryGetValue(app, out var version) ? version : "1.0.0")).FullName;
+                VersionOf(versions, app))).FullName;
             File.Copy(Path.Combine(folder, "OblalorUpdater.exe"), Path.Combine(Release("oblalor-updater"), "OblalorUpdater.exe"), true);
             foreach (var app in AddIns) File.Copy(Path.Combine(folder, "cache", app + ".cab"), Path.Combine(Release(app), app + ".cab"), true);
             foreach (var setupFile in Directory.GetFiles(Path.Combine(folder, "setups")))
@@ -70,17 +72,21 @@ internal static class Layout
         return at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
     }
 
+    private static string VersionOf(Dictionary<string, string> versions, string app) => versions.TryGetValue(app, out var version) ? version : "1.0.0";
+
     public static string Version(string cab) =>
         cab.Split('\n').FirstOrDefault(line => line.StartsWith("version="))?.Substring(8).Trim() ?? throw new InvalidDataException("The cab names no version");
 
-    private static void Folder(string folder, string arch, Dictionary<string, string> versions, string? failing, string setup)
+    /// <returns>the files it laid out</returns>
+    private static List<string> Folder(string folder, string arch, Dictionary<string, string> versions, string? failing, string setup)
     {
-        string VersionOf(string app) => versions.TryGetValue(app, out var version) ? version : "1.0.0";
         var entries = new List<Dictionary<string, object>>();
+        var files = new List<string>();
         void Add(string app, string role, string path, string? appArch)
         {
+            files.Add(path);
             var bytes = File.ReadAllBytes(path);
-            var entry = new Dictionary<string, object> { ["app"] = app, ["version"] = VersionOf(app) };
+            var entry = new Dictionary<string, object> { ["app"] = app, ["version"] = VersionOf(versions, app) };
             // An entry without an arch counts for any.
             if (appArch is not null) entry["arch"] = appArch;
             entry["role"] = role;
@@ -97,7 +103,7 @@ internal static class Layout
         foreach (var app in AddIns)
         {
             var cab = Path.Combine(folder, "cache", app + ".cab");
-            File.WriteAllText(cab, $"OblaLor add-in stand-in\napp={app}\nversion={VersionOf(app)}\n");
+            File.WriteAllText(cab, $"OblaLor add-in stand-in\napp={app}\nversion={VersionOf(versions, app)}\n");
             Add(app, "cab", cab, null);
         }
         var self = File.ReadAllBytes(Program.Self);
@@ -105,7 +111,7 @@ internal static class Layout
         foreach (var (app, root, name) in Apps)
         {
             var path = Path.Combine(folder, "setups", $"{app}-win-{arch}-Setup.exe");
-            var payload = JsonSerializer.Serialize(new AppPayload(app, root, name, VersionOf(app), arch, app == failing));
+            var payload = JsonSerializer.Serialize(new AppPayload(app, root, name, VersionOf(versions, app), arch, app == failing));
             File.WriteAllBytes(path, [.. self, .. Velopack.Marker, .. Encoding.UTF8.GetBytes(payload + "\n"), .. exe]);
             Program.Executable(path);
             Add(app, "exe", path, arch);
@@ -114,5 +120,6 @@ internal static class Layout
         File.Copy(setup, Path.Combine(folder, "AlvoNia.exe"), true);
         File.WriteAllText(Path.Combine(folder, "targeted-msi-manifest.json"),
             JsonSerializer.Serialize(new { arch, slim = false, apps = entries }, new JsonSerializerOptions { WriteIndented = true }));
+        return [.. files, .. new[] { "sidecar-config.cab", "AlvoNia.exe", "targeted-msi-manifest.json" }.Select(name => Path.Combine(folder, name))];
     }
 }

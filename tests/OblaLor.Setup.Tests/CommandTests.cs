@@ -18,8 +18,12 @@ public class CommandTests
         Assert.EndsWith("Installed: Word add-in 1.0.0, Outlook add-in 1.0.0, OblaLor desktop app 2.0.0, OblaLor Desktop Doc Sync 1.0.0, OblaLor Doc Launcher 1.0.0\n", SetupLog(machine));
         Assert.Contains("OblaLor desktop app: 2.0.0", ProgramTests.Start(machine, "status", "--text").Output);
 
+        // Outside the MSI, a repair that keeps the add-ins removes the old add-ins' product.
+        var legacy = $"{LegacyAddIns.UpgradeCode} {{6F0E5A21-3C7D-4B8E-9A12-5D4C3B2A1F00}} 3.1.0";
+        machine.Products = [.. machine.Products, legacy];
         Assert.Equal(0, ProgramTests.Start(machine, "repair", "--silent").Code);
         Assert.Contains("Repairing without a window. Every app that's installed is put back over itself", SetupLog(machine));
+        Assert.DoesNotContain(legacy, machine.Products);
 
         var uninstallLog = Path.Combine(Path.GetTempPath(), "OblaLor-uninstall.log");
         File.Delete(uninstallLog);
@@ -86,6 +90,8 @@ public class CommandTests
         var copy = Assert.Single(created);
         for (var wait = 0; wait < 50 && !deleted.Contains(copy); wait++) Thread.Sleep(100);
         Assert.Contains(copy, deleted);
+        Assert.Empty(machine.Products);
+        Assert.False(Directory.Exists(machine.Updater));
     }
 
     [Fact]
@@ -95,13 +101,15 @@ public class CommandTests
         var home = Directory.CreateDirectory(Path.Combine(machine.Root, "home", "Downloads")).Parent!.FullName;
         var msi = Path.Combine(home, "Downloads", "oblalor-desktop-installer-1.2.3.msi");
         machine.StandIn("msi", msi, "x64", "oblalor-desktop=1.2.3");
+        machine.StandIn("layout", machine.Updater, "x64");
 
         Assert.Equal(0, ProgramTests.StartWith(machine, new() { ["HOME"] = home }, "switch", msi).Code);
-        Assert.Contains($"Removing every OblaLor install, then starting {msi}\nThe OblaLor installer was started", SetupLog(machine));
-        var manifest = Path.Combine(machine.Updater, "targeted-msi-manifest.json");
+        Assert.Contains($"Removing every OblaLor install, then starting {msi}\nRemoving OblaLor for Windows {{", SetupLog(machine));
+        Assert.Contains("The OblaLor installer was started", SetupLog(machine));
         var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!File.Exists(manifest) && DateTime.UtcNow < deadline) Thread.Sleep(100);
-        Assert.Contains("1.2.3", File.ReadAllText(manifest));
+        while (!machine.Products.Any(line => line.EndsWith(" 1.2.3")) && DateTime.UtcNow < deadline) Thread.Sleep(100);
+        Assert.EndsWith(" 1.2.3", Assert.Single(machine.Products));
+        Assert.Contains("1.2.3", File.ReadAllText(Path.Combine(machine.Updater, "targeted-msi-manifest.json")));
 
         Assert.Equal(1, ProgramTests.StartWith(machine, new() { ["HOME"] = home }, "switch", Path.Combine(machine.Root, "oblalor-desktop-installer-1.2.3.msi")).Code);
     }

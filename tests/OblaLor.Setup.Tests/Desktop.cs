@@ -113,6 +113,15 @@ public sealed class Machine : IDisposable
 
     public string Updater => Path.Combine(Root, "OblaLorUpdater");
 
+    /// Windows Installer's products as its stand-ins keep them: upgrade code, product code, version.
+    public string[] Products
+    {
+        get => File.Exists(ProductsFile) ? File.ReadAllLines(ProductsFile) : [];
+        set { Directory.CreateDirectory(Path.GetDirectoryName(ProductsFile)!); File.WriteAllLines(ProductsFile, value); }
+    }
+
+    string ProductsFile => Path.Combine(Root, "WindowsInstaller", "products.txt");
+
     /// Runs the stand-ins' exe: `layout` and `msi` make what the targeted MSI holds.
     public void StandIn(params string[] args)
     {

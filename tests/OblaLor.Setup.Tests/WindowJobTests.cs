@@ -139,7 +139,7 @@ public class WindowJobTests(Desktop desktop)
             window.Press("_install");
             window.WaitFor("Failed", 90);
             Assert.Equal("OblaLor couldn’t be installed", window.Text("_status"));
-            Assert.Equal(["OblaLorAddins", "OblaLorUpdater"], Directory.GetFileSystemEntries(machine.Root).Select(Path.GetFileName).OrderBy(name => name));
+            Assert.Equal(["OblaLorAddins", "OblaLorUpdater", "WindowsInstaller"], Directory.GetFileSystemEntries(machine.Root).Select(Path.GetFileName).OrderBy(name => name));
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(machine.Root, "OblaLorAddins")));
             Assert.False(File.Exists(Path.Combine(machine.Updater, "updater-settings.json")));
             Assert.False(File.Exists(Path.Combine(machine.Updater, "rollback.json")));
