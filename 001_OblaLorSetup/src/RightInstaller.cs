@@ -1,6 +1,7 @@
 /*
  * Downloads the desktop installer MSI from a URL into the user's Downloads folder under the name
- * the final URL gives it. The file is streamed to a temp file first. Every copy with the same name
+ * the final URL gives it, which must be an installer's. The file is streamed to a temp file first,
+ * which is deleted if anything fails. Every copy with the same name
  * is deleted first, whether in Downloads or in any folder Windows Installer lists as an
  * InstallSource of a related product, except copies inside the Windows Installer cache. The temp
  * file is then moved into Downloads.
@@ -41,39 +42,52 @@ internal static class RightInstaller
         var temp = Path.Combine(Path.GetTempPath(), "AlvoNia-" + Guid.NewGuid().ToString("N") + ".msi");
 
         string name;
-        using (var client = new HttpClient())
-        using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
+        try
         {
-            response.EnsureSuccessStatusCode();
-            // Taken from the final request URI's path, after any redirects, so query strings never
-            // become part of the name.
-            name = Path.GetFileName(response.RequestMessage?.RequestUri?.LocalPath ?? "");
-            // A URL ending in "/" gives an empty name, and is rejected like one with characters
-            // Windows forbids.
-            if (name.Length is 0 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            using (var client = new HttpClient())
+            using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
             {
-                throw new IOException("The download has no file name");
+                response.EnsureSuccessStatusCode();
+                // Taken from the final request URI's path, after any redirects, so query strings never
+                // become part of the name.
+                name = Path.GetFileName(response.RequestMessage?.RequestUri?.LocalPath ?? "");
+                // A URL ending in "/" gives an empty name, and is rejected like one with characters
+                // Windows forbids.
+                if (name.Length is 0 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                {
+                    throw new IOException("The download has no file name");
+                }
+                // Only an installer's name may replace the copies of that name kept on this PC.
+                if (!MsiName.IsMatch(name))
+                {
+                    throw new IOException("The download is not a OblaLor installer");
+                }
+
+                using var file = File.Create(temp);
+                await response.Content.CopyToAsync(file);
             }
 
-            using var file = File.Create(temp);
-            await response.Content.CopyToAsync(file);
+            var target = Path.Combine(downloads, name);
+
+            // The same MSI can sit in more than one folder, and would then be shown twice.
+            foreach (var existing in SameName(name, downloads))
+            {
+                log("Removing " + existing);
+                File.Delete(existing);
+            }
+
+            Directory.CreateDirectory(downloads);
+            // The Downloads copy was deleted above, so overwrite: false throws only if a file of that
+            // name appears in between.
+            File.Move(temp, target, overwrite: false);
+            log("Downloaded " + target);
+            return target;
         }
-
-        var target = Path.Combine(downloads, name);
-
-        // The same MSI can sit in more than one folder, and would then be shown twice.
-        foreach (var existing in SameName(name, downloads))
+        finally
         {
-            log("Removing " + existing);
-            File.Delete(existing);
+            // Left only when the download, a deletion or the move failed; after the move it is gone.
+            File.Delete(temp);
         }
-
-        Directory.CreateDirectory(downloads);
-        // The Downloads copy was deleted above, so overwrite: false throws only if a file of that
-        // name appears in between.
-        File.Move(temp, target, overwrite: false);
-        log("Downloaded " + target);
-        return target;
     }
 
     // Every folder a msiexec install records as the one the MSI came from, as well as Downloads.

@@ -486,13 +486,12 @@ public sealed class Downloads
 
     /// <summary>
     /// Whether retrying could succeed. Client errors that mean "this will never work as
-    /// asked" (unknown app, no releases) are left out so a mistyped command fails at
+    /// asked" (unknown app, no releases, access refused) are left out so a mistyped command fails at
     /// once, while "gone" (410) stays: the update ends the release on Software Centre's
     /// side and a newer one is already sitting next to it.
     /// </summary>
     internal static bool Transient(HttpStatusCode status) =>
-        status is HttpStatusCode.Forbidden or HttpStatusCode.RequestTimeout
-               or HttpStatusCode.Gone or (HttpStatusCode)429
+        status is HttpStatusCode.RequestTimeout or HttpStatusCode.Gone or (HttpStatusCode)429
         || (int)status >= 500;
 
     internal static TimeSpan Pause(int retry, TimeSpan? retryAfter)

@@ -131,7 +131,7 @@ public static class InstallPlan
 			{
 				return AppAction.Install;
 			}
-			return AppAction.Remove;
+			return AppAction.None;
 		}
 		string? installed = ((request.Installed.TryGetValue(app.App, out string? installedText) && installedText.Length > 0) ? installedText : null);
 		string? bundled = ((request.Bundle != null && request.Bundle.TryGetValue(app.App, out string? bundleText)) ? bundleText : null);

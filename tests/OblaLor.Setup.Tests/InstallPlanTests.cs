@@ -16,6 +16,7 @@ public class InstallPlanTests
     {
         { Request(installed: "1.0.0", off: true), AppAction.Remove },
         { Request(off: true), AppAction.None },
+        { Request(off: true) with { Installed = null }, AppAction.None },
         { Request(repair: true), AppAction.Install },
         { Request(installed: "1.0.0", bundled: "0.9.0", repair: true), AppAction.Update },
         { Request(installed: "1.2.0", bundled: "1.10.0", channel: "beta"), AppAction.Update },

@@ -81,19 +81,30 @@ public class SoftwareCentreTests(Desktop desktop)
         var folder = machine.Centre("oblalor-desktop-installer=1.2.3");
         machine.StandIn("layout", machine.Updater, "x64");
         File.AppendAllText(Path.Combine(machine.Updater, "setups", "oblalor-desktop-win-x64-Setup.exe"), "changed");
+        // Published under another name first, which must not replace the file of that name in Downloads.
+        var published = Path.Combine(folder, "oblalor-desktop-installer", "x64", "stable", "1.2.3", "oblalor-desktop-installer-1.2.3.msi");
+        var other = Path.Combine(Path.GetDirectoryName(published)!, "notes.txt");
+        File.Move(published, other);
+        var downloads = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")).FullName;
+        File.WriteAllText(Path.Combine(downloads, "notes.txt"), "mine");
         using var centre = new Centre(folder);
         var window = Window.Open(desktop, () => new SetupForm(SetupMode.Install));
         try
         {
             window.WaitFor("Blocked");
             window.Press("_install");
+            desktop.Until(() => window.Text("_log").Contains("Couldn't download the right installer"), "the refusal");
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(downloads, "notes.txt")));
+            File.Move(other, published);
+            window.WaitFor("Blocked");
+            window.Press("_install");
             desktop.Until(() => desktop.Do(() => window.Form.IsDisposed), "the setup to close for the new installer");
-            var msi = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "oblalor-desktop-installer-1.2.3.msi");
+            var msi = Path.Combine(downloads, "oblalor-desktop-installer-1.2.3.msi");
             Assert.Equal(msi, desktop.Do(() => window.Form.ReplacementMsi));
             Assert.True(File.Exists(msi));
             Assert.Equal(0, desktop.Do(() => window.Form.Result));
         }
-        finally { window.Close(); }
+        finally { window.Close(); File.Delete(Path.Combine(downloads, "notes.txt")); }
     }
 
     [Fact]
