@@ -41,7 +41,7 @@ internal static class Layout
         }
         var versions = args.Where(arg => arg.Contains('=')).ToDictionary(arg => arg.Split('=')[0], arg => arg.Split('=')[1]);
         var failing = Option(args, "--failing");
-        var setup = Option(args, "--setup") ?? Path.Combine(Path.GetDirectoryName(Program.Self)!, "../../../001_OblaLorSetup/bin/Debug/net48/AlvoNia.exe");
+        var setup = Option(args, "--setup") ?? Path.Combine(Path.GetDirectoryName(Program.Self)!, "../../../src/OblaLor.Setup/bin/Debug/net48/AlvoNia.exe");
         if (command == "layout")
         {
             Windows.Register(VersionOf(versions, "oblalor-desktop-installer"), Folder(target, arch, versions, failing, setup));
