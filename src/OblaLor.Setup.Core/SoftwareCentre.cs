@@ -21,18 +21,18 @@ namespace OblaLor.Setup.Core
             {
                 // If the property is absent, GetProperty throws KeyNotFoundException rather than
                 // returning null.
-                return List.RootElement.GetProperty("baseUrl").GetString()!;
+                return Settings.RootElement.GetProperty("baseUrl").GetString()!;
             }
         }
 
         /// <summary>The environments the generator knew, embedded into every build</summary>
-        private static JsonDocument List => Embedded.Value;
+        private static JsonDocument Settings => Embedded.Value;
 
         /// <summary>The updater's file name</summary>
-        public static string Updater => List.RootElement.GetProperty("sidecar").GetProperty("app").GetString()!;
+        public static string Updater => Settings.RootElement.GetProperty("sidecar").GetProperty("app").GetString()!;
 
         /// <summary>The slim installer's name, for telling it apart from the main one</summary>
-        public static string Slim => List.RootElement.GetProperty("slim").GetString()!;
+        public static string Slim => Settings.RootElement.GetProperty("slim").GetString()!;
 
         /// <summary>
         /// With the default Lazy mode the resource is parsed once even across threads, and a

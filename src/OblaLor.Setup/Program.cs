@@ -313,7 +313,7 @@ internal static class Program
 
     static int UninstallSilently()
     {
-        var docker = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         
         try
         {
@@ -334,7 +334,7 @@ internal static class Program
                 }
             }
 
-            var run = new OblaLor.Setup.Core.UninstallRun(Product.UpdaterDirectory, docker, installed);
+            var run = new OblaLor.Setup.Core.UninstallRun(Product.UpdaterDirectory, localAppData, installed);
             // The second MachineHost argument is a callback that ignores both of its values, so
             // nothing is reported while it runs.
             run.Run(new MachineHost(Log, (_, _) => { }), false);
@@ -712,8 +712,8 @@ internal sealed class FontTables
         var features = gpos + U16(gpos + 6);
         var lookups = gpos + U16(gpos + 8);
         
-        var kerns = U16(features);
-        for (var index = 0; index < kerns; index++)
+        var featureCount = U16(features);
+        for (var index = 0; index < featureCount; index++)
         {
             var record = features + 2 + index * 6;
             // FeatureRecords are 6 bytes each: a 4-byte tag and then an offset relative to the

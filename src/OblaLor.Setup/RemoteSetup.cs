@@ -267,9 +267,9 @@ internal sealed class RemoteSetup : IDisposable
         {
             InstallSelf(log);
         }
-        catch (Exception entry) when (entry is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            log($"Couldn't replace the installed setup with this one: {entry.Message}");
+            log($"Couldn't replace the installed setup with this one: {ex.Message}");
         }
     }
 
@@ -353,9 +353,9 @@ internal sealed class RemoteSetup : IDisposable
                 {
                     Directory.Delete(folder);
                 }
-                catch (Exception entry) when (entry is IOException or UnauthorizedAccessException)
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
-                    log($"Couldn't remove {folder}: {entry.Message}");
+                    log($"Couldn't remove {folder}: {ex.Message}");
                 }
             }
         }
@@ -405,9 +405,9 @@ internal sealed class RemoteSetup : IDisposable
             // errors reach the catch.
             File.Delete(path);
         }
-        catch (Exception entry) when (entry is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            log($"Couldn't delete {path}: {entry.Message}");
+            log($"Couldn't delete {path}: {ex.Message}");
         }
     }
 
@@ -434,7 +434,7 @@ internal sealed class RemoteSetup : IDisposable
                 Directory.Delete(folder, true);
             }
         }
-        catch (Exception entry) when (entry is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Still in use, and a later run sweeps it.
         }

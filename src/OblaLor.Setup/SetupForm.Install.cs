@@ -300,12 +300,12 @@ internal sealed partial class SetupForm : Form
         // when the app follows the updater channel.
         var apps = _apps.ToDictionary(pair => pair.Key, pair => pair.Value.SelectedIndex > 0 ? pair.Value.SelectedItem as string ?? "" : "");
         // Collects the apps whose box is cleared, not the ticked ones.
-        var chosen = _chosen.Where(pair => !pair.Value.Checked).Select(pair => pair.Key).ToArray();
+        var off = _chosen.Where(pair => !pair.Value.Checked).Select(pair => pair.Key).ToArray();
         var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         // Falls back to "stable" when no updater channel is selected. The Base values carry the
         // loaded snapshot so the plan can compare against it.
         return new InstallRequest(_updater.SelectedItem ?? "stable", apps, Product.UpdaterDirectory, local, Catalog.MachineArch(),
-            chosen, Installed: _snapshot?.Installed, Bundle: _snapshot?.Bundle, SavedUpdaterChannel: _snapshot?.UpdaterChannel,
+            off, Installed: _snapshot?.Installed, Bundle: _snapshot?.Bundle, SavedUpdaterChannel: _snapshot?.UpdaterChannel,
             SavedAppChannels: _snapshot?.AppChannels, InsideInstaller: _insideMsi);
     }
 

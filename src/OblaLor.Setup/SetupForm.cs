@@ -289,8 +289,8 @@ internal sealed partial class SetupForm : Form
         var result = new CheckResult(Blocker.None, 0, 0, null);
         // Reported in the log only and null when the process path is unknown, so the lookup never
         // depends on it.
-        string? version = Environment.ProcessPath is { } bundlePath
-            ? FileVersionInfo.GetVersionInfo(bundlePath).ProductVersion
+        string? version = Environment.ProcessPath is { } own
+            ? FileVersionInfo.GetVersionInfo(own).ProductVersion
             : null;
         Log($"Checking Software Centre (live) at {RemoteSetup.Host} for {machineArch}. " +
             $"Setup {SetupVersion.Show(version)}");
