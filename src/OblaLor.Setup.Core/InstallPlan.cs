@@ -328,7 +328,7 @@ public static class InstallPlan
 		{
 			return false;
 		}
-		if (!request.InsideInstaller && host.RelatedProducts("{1662C915-D804-4DF0-9598-F24F193F3250}").Count > 0)
+		if (!request.InsideInstaller && host.RelatedProducts(LegacyAddIns.UpgradeCode).Count > 0)
 		{
 			return true;
 		}

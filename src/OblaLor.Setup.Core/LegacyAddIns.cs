@@ -18,18 +18,14 @@ public static class LegacyAddIns
     // The old product's upgrade code.
     public const string UpgradeCode = "{1662C915-D804-4DF0-9598-F24F193F3250}";
 
-    /// <summary>
-    /// CodeBaseKey repeats these GUIDs inside its key paths, so a change here must be made there
-    /// too.
-    /// </summary>
     public const string WordClsid = "{C5B4E1A4-8B24-4B02-A3AE-70647F87AB60}";
     public const string OutlookClsid = "{1EC72D32-E8D5-491A-B215-2A48BA75C054}";
 
     /// <summary>The registry key one of the two classes' InprocServer32 sits at, or null for another GUID.</summary>
     public static string? CodeBaseKey(string clsid) => clsid switch
     {
-        WordClsid => @"Software\Classes\CLSID\{C5B4E1A4-8B24-4B02-A3AE-70647F87AB60}\InprocServer32",
-        OutlookClsid => @"Software\Classes\CLSID\{1EC72D32-E8D5-491A-B215-2A48BA75C054}\InprocServer32",
+        WordClsid => $@"Software\Classes\CLSID\{WordClsid}\InprocServer32",
+        OutlookClsid => $@"Software\Classes\CLSID\{OutlookClsid}\InprocServer32",
         _ => null,
     };
 

@@ -45,8 +45,8 @@ public static class MachinePaths
         {
             var runnable = new List<(string, string)>
             {
-                (Path.Combine(Machine.UpdaterDirectory, "OblalorUpdater.exe"), "--force"),
-                (Path.Combine(Machine.UpdaterDirectory, "OblalorUpdater.exe"), "--uninstall"),
+                (UpdaterExe, "--force"),
+                (UpdaterExe, "--uninstall"),
             };
             // Each Velopack app gets a setup path for both x64 and arm64, whatever this computer
             // runs, and each may be run only with --silent.

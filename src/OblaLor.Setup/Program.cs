@@ -280,7 +280,7 @@ internal static class Program
         var installed = IOPath.Combine(Product.UpdaterDirectory, @"AlvoNia.exe");
         // No hand-off happens unless the related-product query finds the product and the installed
         // AlvoNia.exe exists. A COM failure in the query also means this setup runs itself.
-        try { if (Product.Related(@"{7B2E9A14-6C31-4E58-A1D0-3F8C5B7E2104}").Count == 0 || !IOFile.Exists(installed)) return false; }
+        try { if (Product.Related(OblaLor.Setup.Core.UninstallRun.UpgradeCode).Count == 0 || !IOFile.Exists(installed)) return false; }
         catch (COMException) { return false; }
         
         // Handing off to an older copy would keep the older version, so this one runs instead.

@@ -87,7 +87,7 @@ internal sealed class RemoteSetup : IDisposable
             return false;
         }
 
-        if (!File.Exists(Path.Combine(Product.UpdaterDirectory, "sidecar-config.cab")))
+        if (!File.Exists(Path.Combine(Product.UpdaterDirectory, Machine.SidecarConfigCab)))
         {
             return true;
         }
@@ -101,7 +101,7 @@ internal sealed class RemoteSetup : IDisposable
         {
             // A bootstrap run with the config present still installs when Product.Related finds
             // nothing for this code.
-            return Product.Related("{7B2E9A14-6C31-4E58-A1D0-3F8C5B7E2104}").Count == 0;
+            return Product.Related(UninstallRun.UpgradeCode).Count == 0;
         }
         // No Windows Installer service to ask, so the MSI is installed anyway.
         catch (COMException)
@@ -115,7 +115,7 @@ internal sealed class RemoteSetup : IDisposable
         try
         {
             // Same query as NeedsMsi, used to decide whether an old entry must be removed first.
-            return Product.Related("{7B2E9A14-6C31-4E58-A1D0-3F8C5B7E2104}").Count > 0;
+            return Product.Related(UninstallRun.UpgradeCode).Count > 0;
         }
         // No Windows Installer service to ask. The MSI can still install, and the question stays open.
         catch (COMException)
@@ -222,7 +222,7 @@ internal sealed class RemoteSetup : IDisposable
 
         // A missing config while the product is still registered means the old entry has to go
         // before the MSI installs again.
-        if (!File.Exists(Path.Combine(Product.UpdaterDirectory, "sidecar-config.cab")) && Registered())
+        if (!File.Exists(Path.Combine(Product.UpdaterDirectory, Machine.SidecarConfigCab)) && Registered())
         {
             log("The OblaLor updater's config is missing, so the old OblaLor for Windows entry is removed first");
             var removed = Product.Remove(log);

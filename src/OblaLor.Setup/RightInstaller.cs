@@ -109,7 +109,7 @@ internal static class RightInstaller
 
     private static IEnumerable<string> InstallFolders()
     {
-        foreach (var code in Product.Related("{7B2E9A14-6C31-4E58-A1D0-3F8C5B7E2104}"))
+        foreach (var code in Product.Related(UninstallRun.UpgradeCode))
         {
             var folder = ProductInfo(code, "InstallSource");
             if (folder.Length > 0)

@@ -576,7 +576,7 @@ internal sealed partial class SetupForm : Form
         var seconds = _revealClock.Elapsed.TotalSeconds;
         // Each control takes 0.6 s from its own delay; with delay 0.10 at 0.40 s, x = 0.5 before
         // easing.
-        var x = Progress(seconds, delay, 0.6f);
+        var x = Progress(seconds, delay, RevealSeconds);
         return EaseOut(x);
     }
 
@@ -607,7 +607,7 @@ internal sealed partial class SetupForm : Form
     private float Rise(Control control)
     {
         foreach (var (target, delay, rises) in _reveals)
-            if (ReferenceEquals(target, control) && rises) return 8 * (1 - RevealProgress(delay));
+            if (ReferenceEquals(target, control) && rises) return RevealRise * (1 - RevealProgress(delay));
         return 0;
     }
 

@@ -53,7 +53,7 @@ internal sealed partial class SetupForm : Form
         DoubleBuffered = true;
         Text = Heading;
         Icon = OpenIcon("OblaLor.Setup.oblalor.ico");
-        ClientSize = new Size(772, 496);
+        ClientSize = new Size((int)DesignWidth, (int)DesignHeight);
 
         _mark = RenderSvg("OblaLor.Setup.oblalor-mark.svg", new RectangleF(0, 0, 16, 16), Px(16), Px(16));
 
@@ -111,9 +111,8 @@ internal sealed partial class SetupForm : Form
     private readonly CheckList _checks = new() { Visible = false };
 
     private readonly Font _titleFont = AppFonts.Regular(12f);
-    private readonly TextBlock _heading = new("OblaLor for Windows", AppFonts.Bold(40f), Ink, 52f);
-    private readonly TextBlock _subtitle = new("Your legal workspace on your desktop and inside Word.",
-        AppFonts.Regular(15f), Muted, 28f);
+    private readonly TextBlock _heading = new(Heading, AppFonts.Bold(40f), Ink, 52f);
+    private readonly TextBlock _subtitle = new(Subtitle, AppFonts.Regular(15f), Muted, 28f);
     private readonly Card[] _cards =
     {
         new(new[] { new Tile(OblaLorArt, new PointF(44.845f, 26.542f), 5) },
@@ -616,7 +615,7 @@ internal sealed partial class SetupForm : Form
         // a point 3 units from both the top and the left edge gives htTopLeft.
         if (WindowState == FormWindowState.Normal)
         {
-            var grip = Px(6f);
+            var grip = Px(Grip);
             var left = point.X < grip;
             var right = point.X >= ClientSize.Width - grip;
             var top = point.Y < grip;

@@ -543,7 +543,7 @@ internal sealed partial class SetupForm : Form
                 throw new IOException("The download is not a OblaLor installer");
             }
 
-            bool hasConfig = File.Exists(Path.Combine(Product.UpdaterDirectory, "sidecar-config.cab"));
+            bool hasConfig = File.Exists(Path.Combine(Product.UpdaterDirectory, Machine.SidecarConfigCab));
             // True only when the plan keeps every app, meaning nothing is to be installed or
             // repaired.
             bool takingUpdates = Catalog.Apps.All(app => InstallPlan.Decide(CurrentRequest(), app) == AppAction.None);
@@ -634,7 +634,7 @@ internal sealed partial class SetupForm : Form
         y = Stack(_step, y, contentWidth, _step.HeightFor(width)) + 18.5f;
         // The check list gets a fixed height whatever its rows hold, and the method returns the
         // point 16 units below it.
-        y = Stack(_checks, y, contentWidth, 165f);
+        y = Stack(_checks, y, contentWidth, CheckList.ListHeight);
         return y + 16;
     }
 }
