@@ -37,7 +37,7 @@ public static class InstallPlan
 		{
 			throw new ArgumentException("Unknown channel " + channel);
 		}
-		List<KeyValuePair<string, string>> chosen = apps.Where((KeyValuePair<string, string> pair) => pair.Value.Length > 0 && Channels.Known(pair.Value)).OrderBy((KeyValuePair<string, string> pair) => pair.Key, StringComparer.Ordinal).ToList();
+		List<KeyValuePair<string, string>> chosen = apps.Where(pair => pair.Value.Length > 0 && Channels.Known(pair.Value)).OrderBy(pair => pair.Key, StringComparer.Ordinal).ToList();
 		StringBuilder builder = new StringBuilder();
 		builder.Append("{\n  \"channel\": \"").Append(channel).Append("\",\n  \"apps\": [");
 		// An empty app list is closed on the same line, giving "apps": [].
@@ -64,7 +64,7 @@ public static class InstallPlan
 		}
 		// Off names are deduplicated, empty names are dropped and the rest are sorted. The "off"
 		// key is written only if at least one name remains.
-		List<string> offApps = (off ?? Array.Empty<string>()).Where((string app) => app.Length > 0).Distinct().OrderBy((string app) => app, StringComparer.Ordinal)
+		List<string> offApps = (off ?? Array.Empty<string>()).Where(app => app.Length > 0).Distinct().OrderBy(app => app, StringComparer.Ordinal)
 			.ToList();
 		if (offApps.Count > 0)
 		{
@@ -133,8 +133,8 @@ public static class InstallPlan
 			}
 			return AppAction.None;
 		}
-		string? installed = ((request.Installed.TryGetValue(app.App, out string? installedText) && installedText.Length > 0) ? installedText : null);
-		string? bundled = ((request.Bundle != null && request.Bundle.TryGetValue(app.App, out string? bundleText)) ? bundleText : null);
+		string? installed = request.Installed.TryGetValue(app.App, out string? installedText) && installedText.Length > 0 ? installedText : null;
+		string? bundled = request.Bundle != null && request.Bundle.TryGetValue(app.App, out string? bundleText) ? bundleText : null;
 		if (IsOff(request, app.App))
 		{
 			if (installed != null)
@@ -157,7 +157,7 @@ public static class InstallPlan
 		{
 			return AppAction.Update;
 		}
-		if (!(SavedChannel(request, app.App) == ChannelFor(request, app.App)))
+		if (SavedChannel(request, app.App) != ChannelFor(request, app.App))
 		{
 			return AppAction.Retarget;
 		}
@@ -177,8 +177,8 @@ public static class InstallPlan
 		int count = Math.Max(leftParts.Length, rightParts.Length);
 		for (int i = 0; i < count; i++)
 		{
-			int leftPart = ((i < leftParts.Length) ? leftParts[i] : 0);
-			int rightPart = ((i < rightParts.Length) ? rightParts[i] : 0);
+			int leftPart = i < leftParts.Length ? leftParts[i] : 0;
+			int rightPart = i < rightParts.Length ? rightParts[i] : 0;
 			if (leftPart != rightPart)
 			{
 				return leftPart.CompareTo(rightPart);
@@ -219,7 +219,7 @@ public static class InstallPlan
 		int[] parts = new int[pieces.Length];
 		for (int i = 0; i < pieces.Length; i++)
 		{
-			parts[i] = ((!int.TryParse(pieces[i], out var part)) ? 0 : part);
+			parts[i] = int.TryParse(pieces[i], out var part) ? part : 0;
 		}
 		return new VersionParts(parts, pre);
 	}
@@ -236,7 +236,7 @@ public static class InstallPlan
 			AppAction.Remove => "Will remove", 
 			AppAction.Retarget => "Will switch channel", 
 			AppAction.None => "Up to date", 
-			_ => throw new ArgumentOutOfRangeException("action"), 
+			_ => throw new ArgumentOutOfRangeException(nameof(action)), 
 		};
 	}
 
@@ -248,21 +248,21 @@ public static class InstallPlan
 	/// </summary>
 	public static IReadOnlyList<ProgressLine> ProgressLines(InstallRequest request)
 	{
-		Dictionary<string, AppAction> actions = Catalog.Apps.ToDictionary((AppChoice app) => app.App, (AppChoice app) => Decide(request, app));
-		if (actions.Values.All((AppAction action) => action == AppAction.None))
+		Dictionary<string, AppAction> actions = Catalog.Apps.ToDictionary(app => app.App, app => Decide(request, app));
+		if (actions.Values.All(action => action == AppAction.None))
 		{
 			return Array.Empty<ProgressLine>();
 		}
-		bool allOff = Catalog.Apps.All((AppChoice app) => IsOff(request, app.App));
-		List<AppAction> addInActions = Catalog.Apps.Where((AppChoice app) => !app.Velopack).Select((AppChoice app) => actions[app.App]).ToList();
-		bool skipAddIns = !allOff && !addInActions.Any((AppAction action) => action != AppAction.None) && request.SavedUpdaterChannel == request.UpdaterChannel;
+		bool allOff = Catalog.Apps.All(app => IsOff(request, app.App));
+		List<AppAction> addInActions = Catalog.Apps.Where(app => !app.Velopack).Select(app => actions[app.App]).ToList();
+		bool skipAddIns = !allOff && !addInActions.Any(action => action != AppAction.None) && request.SavedUpdaterChannel == request.UpdaterChannel;
 		List<ProgressLine> lines = new List<ProgressLine>();
 		if (!skipAddIns)
 		{
-			bool keepsAddIns = Catalog.Apps.Any((AppChoice app) => !app.Velopack && !IsOff(request, app.App));
+			bool keepsAddIns = Catalog.Apps.Any(app => !app.Velopack && !IsOff(request, app.App));
 			lines.Add(new ProgressLine("Word and Outlook Add-Ins", !keepsAddIns));
 		}
-		foreach (AppChoice item in Catalog.Apps.Where((AppChoice app) => app.Velopack && actions[app.App] != AppAction.None))
+		foreach (AppChoice item in Catalog.Apps.Where(app => app.Velopack && actions[app.App] != AppAction.None))
 		{
 			lines.Add(new ProgressLine(item.Display, actions[item.App] == AppAction.Remove));
 		}
@@ -279,8 +279,8 @@ public static class InstallPlan
 		{
 			throw new ArgumentException("Unknown channel " + request.UpdaterChannel);
 		}
-		Dictionary<string, AppAction> actions = Catalog.Apps.ToDictionary((AppChoice app) => app.App, (AppChoice app) => Decide(request, app));
-		if (actions.Values.All((AppAction action) => action == AppAction.None))
+		Dictionary<string, AppAction> actions = Catalog.Apps.ToDictionary(app => app.App, app => Decide(request, app));
+		if (actions.Values.All(action => action == AppAction.None))
 		{
 			host.Log("Already up to date");
 			HideVelopackEntries(request, host);
@@ -288,7 +288,7 @@ public static class InstallPlan
 			return;
 		}
 		// When every app is off, Apply runs without a journal, so a failure there is not undone.
-		if (Catalog.Apps.All((AppChoice app) => IsOff(request, app.App)))
+		if (Catalog.Apps.All(app => IsOff(request, app.App)))
 		{
 			Apply(request, host, actions, journal: false);
 			return;
@@ -324,7 +324,7 @@ public static class InstallPlan
 	/// </summary>
 	public static bool AddInsNeedRestore(InstallRequest request, IInstallerHost host)
 	{
-		if (Catalog.Apps.All((AppChoice app) => app.Velopack || IsOff(request, app.App)))
+		if (Catalog.Apps.All(app => app.Velopack || IsOff(request, app.App)))
 		{
 			return false;
 		}
@@ -337,7 +337,7 @@ public static class InstallPlan
 
 	private static void RestoreAddIns(InstallRequest request, IInstallerHost host)
 	{
-		List<string> addIns = Catalog.Apps.Where((AppChoice app) => !app.Velopack && !IsOff(request, app.App)).Select((AppChoice app) => app.App)
+		List<string> addIns = Catalog.Apps.Where(app => !app.Velopack && !IsOff(request, app.App)).Select(app => app.App)
 			.ToList();
 		if (addIns.Count == 0)
 		{
@@ -370,7 +370,7 @@ public static class InstallPlan
 	/// </summary>
 	private static bool TouchesUpdater(InstallRequest request, Dictionary<string, AppAction> actions)
 	{
-		if (Catalog.Apps.All((AppChoice app) => IsOff(request, app.App)) || Catalog.Apps.Any((AppChoice app) => !app.Velopack && actions[app.App] != AppAction.None))
+		if (Catalog.Apps.All(app => IsOff(request, app.App)) || Catalog.Apps.Any(app => !app.Velopack && actions[app.App] != AppAction.None))
 		{
 			return true;
 		}
@@ -380,7 +380,7 @@ public static class InstallPlan
 	private static IReadOnlyList<string> Apply(InstallRequest request, IInstallerHost host, Dictionary<string, AppAction> actions, bool journal)
 	{
 		string settingsPath = Path.Combine(request.UpdaterDirectory, "updater-settings.json");
-		bool allOff = Catalog.Apps.All((AppChoice app) => IsOff(request, app.App));
+		bool allOff = Catalog.Apps.All(app => IsOff(request, app.App));
 		bool touchesUpdater = TouchesUpdater(request, actions);
 		// The previous settings contents are journaled before the overwrite, so Rollback can put
 		// them back.
@@ -394,22 +394,22 @@ public static class InstallPlan
 		}
 		// There is one step for the updater plus one per Velopack app with an action. For example,
 		// the updater plus two changed apps gives 3.
-		int total = (touchesUpdater ? 1 : 0) + Catalog.Apps.Count((AppChoice app) => app.Velopack && actions[app.App] != AppAction.None);
+		int total = (touchesUpdater ? 1 : 0) + Catalog.Apps.Count(app => app.Velopack && actions[app.App] != AppAction.None);
 		int done = 0;
 		host.Progress(done, total);
 		int exitCode = 0;
 		if (touchesUpdater)
 		{
 			string updaterPath = Path.Combine(request.UpdaterDirectory, "OblalorUpdater.exe");
-			List<AppChoice> addIns = Catalog.Apps.Where((AppChoice app) => !app.Velopack && !IsOff(request, app.App)).ToList();
+			List<AppChoice> addIns = Catalog.Apps.Where(app => !app.Velopack && !IsOff(request, app.App)).ToList();
 			// The add-ins undo step is recorded only when none of the add-ins appear in the
 			// Installed map, so an existing install is never rolled back to nothing.
-			bool freshAddIns = Catalog.Apps.Where((AppChoice app) => !app.Velopack).All((AppChoice app) => request.Installed?.ContainsKey(app.App) != true);
+			bool freshAddIns = Catalog.Apps.Where(app => !app.Velopack).All(app => request.Installed?.ContainsKey(app.App) != true);
 			if (journal && addIns.Count > 0 && freshAddIns)
 			{
 				Rollback.Record(request.UpdaterDirectory, host, new UndoStep(UndoKind.AddIns, updaterPath, null));
 			}
-			host.Log((addIns.Count == 0) ? "Removing Word and Outlook" : "Installing Word and Outlook");
+			host.Log(addIns.Count == 0 ? "Removing Word and Outlook" : "Installing Word and Outlook");
 			// --uninstall is used only when every app is off. Otherwise --force reinstalls the
 			// add-ins that are kept.
 			exitCode = host.Run(updaterPath, allOff ? "--uninstall" : "--force");
@@ -419,11 +419,11 @@ public static class InstallPlan
 			}
 			done++;
 			host.Progress(done, total);
-			host.Log((addIns.Count == 0) ? "Word and Outlook were removed" : "Word and Outlook are installed");
+			host.Log(addIns.Count == 0 ? "Word and Outlook were removed" : "Word and Outlook are installed");
 		}
 		List<string> failures = new List<string>();
 		List<string> starts = new List<string>();
-		foreach (AppChoice item in Catalog.Apps.Where((AppChoice app) => app.Velopack))
+		foreach (AppChoice item in Catalog.Apps.Where(app => app.Velopack))
 		{
 			AppAction appAction = actions[item.App];
 			string root = Path.Combine(request.LocalAppData, item.VelopackRoot);
@@ -463,7 +463,7 @@ public static class InstallPlan
 				{
 					Rollback.Record(request.UpdaterDirectory, host, new UndoStep(UndoKind.App, root, null));
 				}
-				host.Log((appAction == AppAction.Update) ? ("Updating " + item.Display) : ("Installing " + item.Display));
+				host.Log(appAction == AppAction.Update ? "Updating " + item.Display : "Installing " + item.Display);
 				// A failing setup throws at once, and Run then rolls back through the journal.
 				exitCode = host.Run(setupPath, "--silent");
 				if (exitCode != 0)
@@ -480,7 +480,7 @@ public static class InstallPlan
 			host.Write(scSettingsPath, ScSettings(ChannelFor(request, item.App)));
 			done++;
 			host.Progress(done, total);
-			host.Log((appAction == AppAction.Update) ? (item.Display + " is updated") : (item.Display + " is installed"));
+			host.Log(appAction == AppAction.Update ? item.Display + " is updated" : item.Display + " is installed");
 			HideEntry(item, host);
 			// Only installed or updated apps that StartsAfterInstall are queued. Run starts them
 			// after the journal is cleared.
@@ -499,7 +499,7 @@ public static class InstallPlan
 
 	public static void HideVelopackEntries(InstallRequest request, IInstallerHost host)
 	{
-		foreach (AppChoice app in Catalog.Apps.Where((AppChoice app) => app.Velopack && !IsOff(request, app.App)))
+		foreach (AppChoice app in Catalog.Apps.Where(app => app.Velopack && !IsOff(request, app.App)))
 		{
 			HideEntry(app, host);
 		}
@@ -512,7 +512,7 @@ public static class InstallPlan
 	{
 		try
 		{
-			host.Log(host.HideUninstallEntry(app.VelopackRoot) ? ("Hid " + app.Display + "'s own entry in Installed apps") : (app.Display + " has no entry in Installed apps to hide"));
+			host.Log(host.HideUninstallEntry(app.VelopackRoot) ? "Hid " + app.Display + "'s own entry in Installed apps" : app.Display + " has no entry in Installed apps to hide");
 		}
 		catch (Exception ex)
 		{

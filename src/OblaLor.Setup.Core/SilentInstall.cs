@@ -44,13 +44,13 @@ namespace OblaLor.Setup.Core
             Action<InstallRequest, IInstallerHost> run, bool repair = false,
             bool insideInstaller = false)
         {
-            /// Only one setup may run at a time, so this comes first of all
+            // Only one setup may run at a time, so this comes first of all
             if (!preflight.ClaimSetupLock())
             {
                 host.Log("Another OblaLor setup is running, so the silent install stopped");
                 return Failed;
             }
-            /// A rollback the last run left behind is finished before anything else is decided
+            // A rollback the last run left behind is finished before anything else is decided
             if (Rollback.Pending(updaterDirectory, host))
             {
                 host.Log("An earlier install didn't finish");
@@ -60,14 +60,14 @@ namespace OblaLor.Setup.Core
             // Read only now, after the lock is held and any rollback has finished, as the load
             // parameter requires.
             var snapshot = load();
-            /// The slim installer downloads its apps in its window, so it can't install silently
+            // The slim installer downloads its apps in its window, so it can't install silently
             if (snapshot.Manifest?.Slim == true)
             {
                 host.Log("The slim installer downloads its apps in its window, so it can't install silently");
                 return Failed;
             }
             var request = Request(snapshot, updaterDirectory, localAppData, arch, repair, insideInstaller);
-            /// Nothing to do ISN'T a failure
+            // Nothing to do ISN'T a failure
             if (Catalog.Apps.All(app => InstallPlan.IsOff(request, app.App)))
             {
                 host.Log("Every app is turned off, so there's nothing to install");
@@ -85,7 +85,7 @@ namespace OblaLor.Setup.Core
                 // wanted set.
                 var wanted = plan.Where(pair => pair.Value is AppAction.Install or AppAction.Update)
                     .Select(pair => pair.Key).ToArray();
-                /// OtherSetup is skipped because ClaimSetupLock above already holds the lock
+                // OtherSetup is skipped because ClaimSetupLock above already holds the lock
                 foreach (var check in Preflight.Order.Where(check => check != Check.OtherSetup))
                 {
                     var result = Preflight.Run(check, snapshot.Manifest, arch, wanted,
@@ -130,7 +130,7 @@ namespace OblaLor.Setup.Core
             string updaterDirectory, IPreflightHost preflight) => result.Blocker switch
         {
             Blocker.WrongVersion => $"this MSI carries the {bundle?.Arch} apps and this computer is {arch}",
-            /// Names the files rather than counting them
+            // Names the files rather than counting them
             Blocker.Damaged => $"missing or changed: {string.Join(", ",
                 Preflight.DamagedFiles(bundle, updaterDirectory, preflight))}",
             Blocker.DiskSpace => $"needs {result.NeededBytes:N0} bytes and {result.FreeBytes:N0} are free",

@@ -29,7 +29,7 @@ namespace OblaLor.Setup.Core
                 // examined.
                 var certificate = new AsnReader(certificateDer, AsnEncodingRules.DER).ReadSequence();
                 var signed = certificate.ReadSequence();
-                /// [0]  EXPLICIT Version DEFAULT v1
+                // [0]  EXPLICIT Version DEFAULT v1
                 if (signed.PeekTag().HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 0)))
                 {
                     // The version is optional, so it is skipped only when the [0] tag is present;
@@ -37,7 +37,7 @@ namespace OblaLor.Setup.Core
                     signed.ReadEncodedValue();
                 }
 
-                /// serialNumber, signature, issuer, validity, subject: five fields this doesn't want
+                // serialNumber, signature, issuer, validity, subject: five fields this doesn't want
                 for (var skipped = 0; skipped < 5; skipped++) signed.ReadEncodedValue();
 
                 // After the five skips, the next element has to be the key SEQUENCE; anything else
@@ -93,12 +93,12 @@ namespace OblaLor.Setup.Core
                 // decides whether a signer that chains to no trusted root is accepted.
                 case SignatureStatus.UntrustedRoot:
                     break;
-                /// Every status is handled above, so landing here is a bug in this class
+                // Every status is handled above, so landing here is a bug in this class
                 default:
                     throw new ArgumentOutOfRangeException(nameof(path), signature.Status, "Unknown signature status");
             }
 
-            /// The status says the file wasn't changed; the pin says it's OblaLor's
+            // The status says the file wasn't changed; the pin says it's OblaLor's
             if (signature.SignerCertificate is null)
             {
                 // A good status isn't enough on its own, because without a certificate there is no
@@ -116,7 +116,7 @@ namespace OblaLor.Setup.Core
             }
             // Uses ordinal comparison because base64 is case-sensitive, and puts the unmatched
             // hash in the message so it can be checked against the pin list.
-            return System.Linq.Enumerable.Contains(pins, who, StringComparer.Ordinal)
+            return pins.Contains(who, StringComparer.Ordinal)
                 ? null
                 : $"{name} is signed by a key that isn't pinned ({who})";
         }

@@ -72,7 +72,7 @@ internal sealed class MachinePreflight : OblaLor.Setup.Core.IPreflightHost
         if (_lock is not null)
             return true;
         
-        var mutex = new Mutex(@initiallyOwned: false, LockName);
+        var mutex = new Mutex(initiallyOwned: false, LockName);
         // A zero timeout makes this a test rather than a wait: if another process holds the mutex,
         // the handle is released at once and the claim fails.
         try { if (!mutex.WaitOne(0)) { mutex.Dispose(); return false; } }
@@ -247,7 +247,7 @@ internal static class Program
             SetupLog($"Removing every OblaLor install, then starting {msi}");
             var result = Product.ReplaceWith(msi, SetupLog);
             SetupLog(result == 0 ? "The OblaLor installer was started" : $"The OblaLor installer wasn't started: {OblaLor.Setup.Core.Msiexec.Describe(result)}");
-            return result == 0 ? 0 : result;
+            return result;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or COMException or ArgumentException)
         {

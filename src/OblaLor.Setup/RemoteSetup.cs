@@ -176,8 +176,7 @@ internal sealed class RemoteSetup : IDisposable
                 log($"{gone.Message}. Looking it up again");
                 // The file is resolved and fetched again only once, and a second failure
                 // propagates.
-                var current = await _downloads.Resolve(file.Wanted, cancel);
-                file = current;
+                file = await _downloads.Resolve(file.Wanted, cancel);
                 path = await _downloads.Fetch(file, _folder, bytes => progress(file, done + Math.Min(bytes, listed.Size), total), cancel);
             }
 

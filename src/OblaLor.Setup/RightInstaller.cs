@@ -147,7 +147,7 @@ internal static class RightInstaller
 
     private static string InstallerCache() => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Installer");
 
-    [System.Runtime.InteropServices.DllImport("shell32.dll")]
+    [DllImport("shell32.dll")]
     private static extern int SHGetKnownFolderPath(ref Guid folder, uint flags, IntPtr token, out IntPtr path);
 
     [DllImport("msi.dll", CharSet = CharSet.Unicode)]

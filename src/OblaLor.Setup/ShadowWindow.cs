@@ -43,7 +43,6 @@ internal sealed class ShadowWindow : NativeWindow
         _shown = true;
     }
 
-    /// <summary>Rings of faint black that add up to a blur, with the window's own area left clear.</summary>
     /// <summary>Mono's WinForms can destroy only its controls' windows: there the shadow's goes with its owner's.</summary>
     public override void DestroyHandle()
     {
@@ -51,6 +50,7 @@ internal sealed class ShadowWindow : NativeWindow
         else ReleaseHandle();
     }
 
+    /// <summary>Rings of faint black that add up to a blur, with the window's own area left clear.</summary>
     private Bitmap Paint(Size size, int margin, float radius)
     {
         var image = new Bitmap(size.Width, size.Height, PixelFormat.Format32bppPArgb);
