@@ -13,11 +13,7 @@ using System.Drawing.Text;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using IOFile = System.IO.File;
-using IOFileStream = System.IO.FileStream;
-using IODirectory = System.IO.Directory;
-using IOPath = System.IO.Path;
-using IOStream = System.IO.Stream;
+using OblaLor.Setup.Core;
 
 namespace OblaLor.Setup;
 
@@ -25,7 +21,7 @@ namespace OblaLor.Setup;
 /// Machine-side checks handed to the install core: whether a file exists, hashes of downloaded
 /// setups, free disk space, a single-setup lock, and removal of this installer.
 /// </summary>
-internal sealed class MachinePreflight : OblaLor.Setup.Core.IPreflightHost
+internal sealed class MachinePreflight : IPreflightHost
 {
     /// <summary>
     /// The Local\ prefix puts the mutex in the current session's namespace, so only setups in the
@@ -36,19 +32,19 @@ internal sealed class MachinePreflight : OblaLor.Setup.Core.IPreflightHost
     // This instance keeps the lock once it has it: a second setup then finds the name taken and stays out.
     Mutex? _lock;
 
-    public bool FileExists(string path) => IOFile.Exists(path);
+    public bool FileExists(string path) => File.Exists(path);
 
     public string? Sha256(string path)
     {
         // The worker runs as administrator, so the pin isn't a convenience here: only the downloaded
         // setups can be opened as one of them, wherever the caller points this.
-        if (!OblaLor.Setup.Core.MachinePaths.Inside(IOPath.Combine(Product.UpdaterDirectory, @"setups"), path))
+        if (!MachinePaths.Inside(Path.Combine(Product.UpdaterDirectory, @"setups"), path))
             return null;
         
         // `null` comes back for any file that can't be read.
         try
         {
-            using var stream = IOFile.OpenRead(path);
+            using var stream = File.OpenRead(path);
             // The hash is returned as Base64 of the 32 SHA-256 bytes, so it is a 44-character
             // string.
             return Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(stream));
@@ -63,7 +59,7 @@ internal sealed class MachinePreflight : OblaLor.Setup.Core.IPreflightHost
     /// Measures the drive holding the folder: the path is made absolute first, so a relative folder
     /// resolves against the current directory before its root, such as C:\, is taken.
     /// </summary>
-    public long FreeBytes(string folder) => new DriveInfo(IOPath.GetPathRoot(IOPath.GetFullPath(folder))!).AvailableFreeSpace;
+    public long FreeBytes(string folder) => new DriveInfo(Path.GetPathRoot(Path.GetFullPath(folder))!).AvailableFreeSpace;
 
     public bool ClaimSetupLock()
     {
@@ -222,10 +218,10 @@ internal static class Program
             return;
         // The OblaLorSwitch- prefix matches OwnCopyName, so the copy's DeleteOwnCopy in
         // SwitchTo's finally block removes this folder afterwards.
-        var folder = IOPath.Combine(IOPath.GetTempPath(), $"OblaLorSwitch-{Guid.NewGuid():N}");
-        IODirectory.CreateDirectory(folder);
-        var copy = IOPath.Combine(folder, IOPath.GetFileName(own));
-        IOFile.Copy(own, copy);
+        var folder = Path.Combine(Path.GetTempPath(), $"OblaLorSwitch-{Guid.NewGuid():N}");
+        Directory.CreateDirectory(folder);
+        var copy = Path.Combine(folder, Path.GetFileName(own));
+        File.Copy(own, copy);
         Process.Start(new ProcessStartInfo(copy) { UseShellExecute = false, ArgumentList = { "switch", msi } });
     }
 
@@ -246,7 +242,7 @@ internal static class Program
             
             SetupLog($"Removing every OblaLor install, then starting {msi}");
             var result = Product.ReplaceWith(msi, SetupLog);
-            SetupLog(result == 0 ? "The OblaLor installer was started" : $"The OblaLor installer wasn't started: {OblaLor.Setup.Core.Msiexec.Describe(result)}");
+            SetupLog(result == 0 ? "The OblaLor installer was started" : $"The OblaLor installer wasn't started: {Msiexec.Describe(result)}");
             return result;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or COMException or ArgumentException)
@@ -262,7 +258,7 @@ internal static class Program
     {
         // Any failure to read the machine state counts as nothing installed, so the program
         // installs.
-        try { return OblaLor.Setup.Core.Machine.Load(OblaLor.Setup.Core.Catalog.MachineArch()).Installed.Count > 0 ? SetupMode.Modify : SetupMode.Install; }
+        try { return Machine.Load(Catalog.MachineArch()).Installed.Count > 0 ? SetupMode.Modify : SetupMode.Install; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException) { return SetupMode.Install; }
     }
 
@@ -270,17 +266,17 @@ internal static class Program
     static bool SlimInstall()
     {
         // Read failures, like a missing manifest, count as not slim.
-        try { return OblaLor.Setup.Core.Machine.Load(OblaLor.Setup.Core.Catalog.MachineArch()).Manifest?.Slim == true; }
+        try { return Machine.Load(Catalog.MachineArch()).Manifest?.Slim == true; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException) { return false; }
     }
 
     // Hands off to the installed setup, where there is one.
     static bool HandOff()
     {
-        var installed = IOPath.Combine(Product.UpdaterDirectory, @"AlvoNia.exe");
+        var installed = Path.Combine(Product.UpdaterDirectory, @"AlvoNia.exe");
         // No hand-off happens unless the related-product query finds the product and the installed
         // AlvoNia.exe exists. A COM failure in the query also means this setup runs itself.
-        try { if (Product.Related(OblaLor.Setup.Core.UninstallRun.UpgradeCode).Count == 0 || !IOFile.Exists(installed)) return false; }
+        try { if (Product.Related(UninstallRun.UpgradeCode).Count == 0 || !File.Exists(installed)) return false; }
         catch (COMException) { return false; }
         
         // Handing off to an older copy would keep the older version, so this one runs instead.
@@ -290,13 +286,13 @@ internal static class Program
             var thisVersion = Environment.ProcessPath is { } own ? FileVersionInfo.GetVersionInfo(own).ProductVersion : null;
             // Only a slim install compares versions. Otherwise the installed copy is started,
             // whatever its version.
-            if (OblaLor.Setup.Core.SetupVersion.InstalledIsOlder(installedVersion, thisVersion))
+            if (SetupVersion.InstalledIsOlder(installedVersion, thisVersion))
             {
-                SetupLog($"The installed setup is {OblaLor.Setup.Core.SetupVersion.Show(installedVersion)} and this one is {OblaLor.Setup.Core.SetupVersion.Show(thisVersion)}, so this one runs and replaces the installed copy");
+                SetupLog($"The installed setup is {SetupVersion.Show(installedVersion)} and this one is {SetupVersion.Show(thisVersion)}, so this one runs and replaces the installed copy");
                 return false;
             }
             
-            SetupLog($"Handing off to the installed setup, {OblaLor.Setup.Core.SetupVersion.Show(installedVersion)}. This one is {OblaLor.Setup.Core.SetupVersion.Show(thisVersion)}");
+            SetupLog($"Handing off to the installed setup, {SetupVersion.Show(installedVersion)}. This one is {SetupVersion.Show(thisVersion)}");
         }
         
         // Main returns 0 right after this, so the installed copy started with "go" takes over
@@ -309,7 +305,7 @@ internal static class Program
     /// The silent uninstall logs to a fixed file in the temp folder and appends, so repeated runs
     /// accumulate in one file.
     /// </summary>
-    static void Log(string message) => IOFile.AppendAllText(IOPath.Combine(IOPath.GetTempPath(), @"OblaLor-uninstall.log"), message + Environment.NewLine);
+    static void Log(string message) => File.AppendAllText(Path.Combine(Path.GetTempPath(), @"OblaLor-uninstall.log"), message + Environment.NewLine);
 
     static int UninstallSilently()
     {
@@ -334,7 +330,7 @@ internal static class Program
                 }
             }
 
-            var run = new OblaLor.Setup.Core.UninstallRun(Product.UpdaterDirectory, localAppData, installed);
+            var run = new UninstallRun(Product.UpdaterDirectory, localAppData, installed);
             // The second MachineHost argument is a callback that ignores both of its values, so
             // nothing is reported while it runs.
             run.Run(new MachineHost(Log, (_, _) => { }), false);
@@ -361,22 +357,22 @@ internal static class Program
 
             SetupLog(@"Removing what a failed install left behind");
             // The exit code is 0 only when Rollback.Undo returns an empty collection.
-            return OblaLor.Setup.Core.Rollback.Undo(Product.UpdaterDirectory, host).Count == 0 ? 0 : 1;
+            return Rollback.Undo(Product.UpdaterDirectory, host).Count == 0 ? 0 : 1;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { SetupLog(ex.Message); return 1; }
     }
 
     static int InstallSilently(bool repair)
     {
-        var arch = OblaLor.Setup.Core.Catalog.MachineArch();
+        var arch = Catalog.MachineArch();
         try
         {
             // Machine.Load is passed as a delegate, so the load runs inside SilentInstall.Run
             // rather than here. Any exception from the run is logged and turned into exit code 1.
-            return OblaLor.Setup.Core.SilentInstall.Run(
-                () => OblaLor.Setup.Core.Machine.Load(arch),
-                Product.UpdaterDirectory, OblaLor.Setup.Core.Machine.LocalAppData, arch,
-                new MachineHost(SetupLog, (_, _) => { }), new MachinePreflight(), OblaLor.Setup.Core.InstallPlan.Run,
+            return SilentInstall.Run(
+                () => Machine.Load(arch),
+                Product.UpdaterDirectory, Machine.LocalAppData, arch,
+                new MachineHost(SetupLog, (_, _) => { }), new MachinePreflight(), InstallPlan.Run,
                 repair, !repair);
         }
         catch (Exception ex) { SetupLog(ex.Message); return 1; }
@@ -386,9 +382,9 @@ internal static class Program
     {
         // The logs folder is created on every call, so logging works even before anything has been
         // installed there.
-        var path = IOPath.Combine(Product.UpdaterDirectory, @"logs", @"setup.log");
-        IODirectory.CreateDirectory(IOPath.GetDirectoryName(path)!);
-        IOFile.AppendAllText(path, message + Environment.NewLine);
+        var path = Path.Combine(Product.UpdaterDirectory, @"logs", @"setup.log");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.AppendAllText(path, message + Environment.NewLine);
     }
 
     static int Status(string[] args)
@@ -400,13 +396,13 @@ internal static class Program
         
         try
         {
-            var arch = OblaLor.Setup.Core.Catalog.MachineArch();
-            var snapshot = OblaLor.Setup.Core.Machine.Load(arch);
+            var arch = Catalog.MachineArch();
+            var snapshot = Machine.Load(arch);
             // --text writes the plain-text listing with a trailing newline. Without it, the JSON
             // form is written as it is returned.
             Console.Out.Write(args.Contains(@"--text")
-                ? OblaLor.Setup.Core.InstalledVersions.Text(Product.SuiteVersion(), snapshot) + Environment.NewLine
-                : OblaLor.Setup.Core.InstalledVersions.Json(Product.SuiteVersion(), snapshot));
+                ? InstalledVersions.Text(Product.SuiteVersion(), snapshot) + Environment.NewLine
+                : InstalledVersions.Json(Product.SuiteVersion(), snapshot));
             return 0;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
@@ -442,7 +438,7 @@ internal static class Program
             try
             {
                 var image = process.MainModule?.FileName;
-                return image is not null && OblaLor.Setup.Core.MachinePaths.Inside(Product.UpdaterDirectory, image);
+                return image is not null && MachinePaths.Inside(Product.UpdaterDirectory, image);
             }
             catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
             {
@@ -460,16 +456,16 @@ internal static class Program
         var own = Environment.ProcessPath;
         // The executable must sit directly in the updater folder, compared case-insensitively.
         // From a subfolder or anywhere else, nothing is relaunched.
-        if (own is null || !string.Equals(IOPath.GetDirectoryName(own), Product.UpdaterDirectory, StringComparison.OrdinalIgnoreCase))
+        if (own is null || !string.Equals(Path.GetDirectoryName(own), Product.UpdaterDirectory, StringComparison.OrdinalIgnoreCase))
             return false;
 
         // A fresh GUID gives each relaunch its own folder, whose name matches OwnCopyName so
         // DeleteOwnCopy can remove it later.
-        var folder = IOPath.Combine(IOPath.GetTempPath(), $"OblaLorUninstall-{Guid.NewGuid():N}");
-        IODirectory.CreateDirectory(folder);
+        var folder = Path.Combine(Path.GetTempPath(), $"OblaLorUninstall-{Guid.NewGuid():N}");
+        Directory.CreateDirectory(folder);
         
-        var copy = IOPath.Combine(folder, IOPath.GetFileName(own));
-        IOFile.Copy(own, copy);
+        var copy = Path.Combine(folder, Path.GetFileName(own));
+        File.Copy(own, copy);
         
         var info = new ProcessStartInfo(copy) { UseShellExecute = false };
         switch (mode)
@@ -487,14 +483,14 @@ internal static class Program
     // so the folder is removed off-process after this one exits.
     static void DeleteOwnCopy()
     {
-        var folder = IOPath.GetDirectoryName(Environment.ProcessPath);
+        var folder = Path.GetDirectoryName(Environment.ProcessPath);
         // Only a folder named like OblaLorUninstall-<32 hex> or OblaLorSwitch-<32 hex>, sitting
         // directly in the temp folder, is ever deleted. Started from anywhere else, for example
         // the updater folder, this does nothing.
-        if (folder is null || !OwnCopyName.IsMatch(IOPath.GetFileName(folder))) return;
+        if (folder is null || !OwnCopyName.IsMatch(Path.GetFileName(folder))) return;
         // GetTempPath ends with a separator, so one is appended to the parent folder before the
         // two are compared.
-        if (!OblaLor.Setup.Core.MachinePaths.Same(IOPath.GetTempPath(), IOPath.GetDirectoryName(folder) + IOPath.DirectorySeparatorChar))
+        if (!MachinePaths.Same(Path.GetTempPath(), Path.GetDirectoryName(folder) + Path.DirectorySeparatorChar))
             return;
         
         // The folder's path goes into a cmd line, so one holding a quote or a character cmd expands
@@ -505,7 +501,7 @@ internal static class Program
         // The ping waits a couple of seconds for this process to exit before the folder goes.
         Process.Start(new ProcessStartInfo
         {
-            FileName = IOPath.Combine(Environment.SystemDirectory, @"cmd.exe"),
+            FileName = Path.Combine(Environment.SystemDirectory, @"cmd.exe"),
             Arguments = $"/d /c ping -n 3 127.0.0.1 >nul & rd /s /q \"{folder}\"",
             UseShellExecute = false,
             CreateNoWindow = true,
