@@ -9,17 +9,10 @@
  */
 using System.ComponentModel;
 using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Media;
-using Microsoft.Win32;
-using Svg;
 using static System.Drawing.Color;
-using static System.Windows.Forms.DockStyle;
 using static System.Windows.Forms.FlatStyle;
-using static System.Windows.Forms.MouseButtons;
 using static OblaLor.Setup.AppFonts;
 using static OblaLor.Setup.SetupForm.ButtonKind;
-using Timer = System.Windows.Forms.Timer;
 
 namespace OblaLor.Setup;
 
